@@ -1,0 +1,3 @@
+using MathNet.Numerics.LinearAlgebra;
+
+namespace VelviRo.Core.Diarization;

@@ -1,0 +1,3 @@
+using VelviRo.Core.Audio;
+
+namespace VelviRo.Core.Models;

@@ -1,0 +1,3 @@
+using VelviRo.Core.Licensing;
+
+namespace VelviRo.Core.Models;

@@ -1,0 +1,4 @@
+using VelviRo.Core.Audio;
+using VelviRo.Core.Models;
+
+namespace VelviRo.Core.Platform;

@@ -1,0 +1,3 @@
+using System.IO.Compression;
+
+namespace VelviRo.Core.Platform;

@@ -1,0 +1,3 @@
+using VelviRo.Core.Diarization;
+
+namespace VelviRo.Core.State;

@@ -1,0 +1,6 @@
+using Microsoft.ML.OnnxRuntime;
+using Microsoft.ML.OnnxRuntime.Tensors;
+using VelviRo.Core.Platform;
+using VelviRo.Core.Utilities;
+
+namespace VelviRo.Core.Transcription;

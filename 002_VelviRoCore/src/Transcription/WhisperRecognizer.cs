@@ -1,0 +1,3 @@
+using VelviRo.Core.Platform;
+
+namespace VelviRo.Core.Transcription;
