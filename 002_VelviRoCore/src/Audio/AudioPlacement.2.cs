@@ -31,7 +31,7 @@ namespace VelviRo.Core.Audio;
 /// <param name="SkipSamples">Leading samples to drop: the part that is a re-send of audio already
 /// written. The gap always ends exactly where the write continues.</param>
 /// <param name="Rejected">Nonsense beyond any plausible stall - the caller must log it.</param>
-public readonly record struct AudioPlacement(TimeSpan Applied, long LeadingGapTicks, int SkipSamples, bool Rejected);
+public readonly partial record struct AudioPlacement(TimeSpan Applied, long LeadingGapTicks, int SkipSamples, bool Rejected);
 
 /// <summary>
 /// Whether audio is really there. The voice trigger and the split-recover watchdog both test the

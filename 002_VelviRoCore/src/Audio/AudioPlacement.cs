@@ -3,30 +3,22 @@ namespace VelviRo.Core.Audio;
 /// <summary>
 /// Result of placing recorded audio against the first composited video frame.
 /// </summary>
-public readonly struct AudioPlacement
+public readonly partial record struct AudioPlacement
 {
-    public AudioPlacement(TimeSpan offset, long startTicks, int trimSamples, bool isCorrupt)
-    {
-        Offset = offset;
-        StartTicks = startTicks;
-        TrimSamples = trimSamples;
-        IsCorrupt = isCorrupt;
-    }
-
     /// <summary>
     /// Extra lead (positive) or trim (negative) relative to the first frame.
     /// </summary>
-    public TimeSpan Offset { get; }
+    public TimeSpan Offset => Applied;
 
     /// <summary>Start threshold in ticks. 0 = immediate.</summary>
-    public long StartTicks { get; }
+    public long StartTicks => LeadingGapTicks;
 
     /// <summary>Samples to drop from the head of the track (0 when none).</summary>
-    public int TrimSamples { get; }
+    public int TrimSamples => SkipSamples;
 
     /// <summary>
     /// True if the raw offset was corrupt — beyond <see cref="AudioVideoSync.MaxOffset"/>
     /// or so negative that the whole buffer would be trimmed.
     /// </summary>
-    public bool IsCorrupt { get; }
+    public bool IsCorrupt => Rejected;
 }

@@ -6,30 +6,6 @@ using System.Text.Json.Serialization;
 
 namespace VelviRo.Core.Licensing;
 
-/// <summary>
-/// A transport-level license failure the caller can present without parsing anything.
-/// </summary>
-public enum LicenseServerFailure
-{
-    ActiveElsewhere,
-    TransferLimit,
-    Blocked,
-    UnknownKey,
-    BadKey,
-    WrongPlatform,
-    SeatConflict,
-    RateLimited,
-    Unavailable,
-    Network,
-    MalformedResponse,
-    /// <summary>
-    /// The checkout is unknown, has expired or holds no key, so the purchase cannot be claimed here.
-    /// </summary>
-    PurchaseNotClaimable,
-    /// <summary>The service refused the request with a code this client does not know.</summary>
-    Rejected,
-}
-
 /// <summary>The client for the license service that activates Elrirex keys and starts checkouts.</summary>
 public sealed class LicenseServerClient
 {

@@ -490,7 +490,7 @@ public sealed partial class CallTranscriptionManager : ObservableObject
             return speakerId;
         // Without a confirmation, the first segment of the cluster decides. A cluster with no
         // segments gives null.
-        return item.Segments.FirstOrDefault(s => s.ClusterId == clusterId)?.PersistentSpeakerId;
+        return item.Segments.FirstOrDefault(s => s.SpeakerId == clusterId)?.PersistentSpeakerId;
     }
 
     /// <summary>True when the name is not a real speaker name.</summary>

@@ -303,7 +303,7 @@ public static class MicrophoneAccessClassifier
     /// Whether this consent value leaves the microphone unblocked.
     /// </summary>
     private static bool NotBlocking(ConsentSetting setting) =>
-        setting is ConsentSetting.Allow or ConsentSetting.Unspecified;
+        setting is ConsentSetting.Allow or ConsentSetting.Absent;
 
     /// <summary>
     /// The title and body are fixed here; callers supply only the evidence and the diagnostic.

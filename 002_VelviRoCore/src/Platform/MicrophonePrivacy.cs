@@ -14,32 +14,12 @@ using VelviRo.Core.Audio;
 
 namespace VelviRo.Core.Platform;
 
-public enum CapabilitySignal
-{
-    Unavailable = 0,
-    Allowed = 1,
-    DeniedByUser = 2,
-    DeniedBySystem = 3,
-    NotDeclaredByApp = 4,
-    PromptRequired = 5,
-}
-
 public enum ConsentSetting
 {
     Unreadable = 0,
     Absent = 1,
     Allow = 2,
     Deny = 3,
-}
-
-public enum MicOpenOutcome
-{
-    NotAttempted = 0,
-    Succeeded = 1,
-    AccessDenied = 2,
-    DeviceInUse = 3,
-    NoCaptureDevice = 4,
-    Failed = 5,
 }
 
 public enum MicrophoneAccessEvidence
