@@ -58,6 +58,54 @@ public sealed partial class CaptureFileVideo : IDisposable
     /// </summary>
     public string? StoppedBecause { get; private set; }
 
+    /// <summary>
+    /// Reads the movie box: the video track's id, timescale, codec and parameter sets, and the
+    /// trex defaults. Fragments start after the movie box.
+    /// </summary>
+    private CaptureFileVideo(Stream file, bool leaveOpen)
+    {
+        _file = file;
+        _leaveOpen = leaveOpen;
+        _length = file.Length;
+        _trex = new();
+        long pos = 0;
+        while (true)
+        {
+            if (!TryTopBox(pos, out long size, out string type, out int header, out string? why))
+                throw new InvalidDataException(why ?? "the file holds no moov box");
+            if (type != "moov")
+            {
+                pos += size;
+                continue;
+            }
+            if (size > MaxHeaderBoxBytes)
+                throw new InvalidDataException($"the moov box at byte {pos} declares {size} bytes");
+            byte[] moov = Read(pos, (int)size);
+            (uint Id, uint Timescale, string Codec, int NalSize, List<byte[]> ParameterSets, long Pictures)? track = null;
+            foreach ((int child, int childSize, string childType, int childHeader) in Children(moov, header, moov.Length))
+            {
+                if (childType == "trak" && track is null)
+                    track = VideoTrack(moov, child + childHeader, child + childSize);
+                if (childType != "mvex")
+                    continue;
+                foreach ((int trex, _, string trexType, int trexHeader) in Children(moov, child + childHeader, child + childSize))
+                {
+                    // trex: version and flags, track id, default description index, then the
+                    // default duration, size and flags.
+                    int at = trex + trexHeader;
+                    if (trexType == "trex")
+                        _trex[BE32(moov, at + 4)] = (BE32(moov, at + 12), BE32(moov, at + 16), BE32(moov, at + 20));
+                }
+            }
+            if (track is not { } video)
+                throw new InvalidDataException("the moov box holds no video track");
+            (_trackId, Timescale, Codec, NalLengthSize, var sets, _) = video;
+            ParameterSets = sets;
+            _fragmentsAt = pos + size;
+            return;
+        }
+    }
+
     /// <summary>Opens a capture file and reads its codec and its fragments, without keeping the
     /// pictures in memory.</summary>
     /// <remarks>Other processes may go on reading, writing or deleting the file meanwhile.</remarks>

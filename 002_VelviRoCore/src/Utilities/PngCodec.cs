@@ -118,6 +118,19 @@ public static partial class PngCodec
         return width > 0 && height > 0;
     }
 
+    /// <summary>Writes one chunk: big-endian data length, type tag, data, then the CRC of tag and data.</summary>
+    private static void WriteChunk(Stream png, string type, byte[] data)
+    {
+        Span<byte> word = stackalloc byte[4];
+        WriteBigEndian(word, 0, data.Length);
+        png.Write(word);
+        var tag = System.Text.Encoding.ASCII.GetBytes(type);
+        png.Write(tag);
+        png.Write(data);
+        WriteBigEndian(word, 0, unchecked((int)Crc32.Compute(tag, data)));
+        png.Write(word);
+    }
+
     private static void WriteBigEndian(Span<byte> buffer, int offset, int value)
     {
         buffer[offset] = (byte)((value >> 24) & 0xFF);
