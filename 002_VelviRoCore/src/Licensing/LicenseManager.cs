@@ -91,7 +91,7 @@ public sealed class LicenseManager
     public async Task<LicenseState> DeactivateThisPcAsync(System.Threading.CancellationToken ct = default)
     {
         // Without a stored key the server is not told; the local sign-out still happens.
-        if (_keyStore.TryLoad(out var key) is LicenseLoadStatus.Loaded && !string.IsNullOrEmpty(key))
+        if (_keyStore.TryLoad(out var key) is LicenseLoadResult.Present && !string.IsNullOrEmpty(key))
             await _server.DeactivateAsync(key, _machineId(), ct).ConfigureAwait(false);
 
         _keyStore.Clear();
@@ -109,7 +109,7 @@ public sealed class LicenseManager
         {
             // Missing, unreadable or malformed records all read as null, so callers treat them as
             // nothing pending.
-            if (_pendingStore.TryLoad(out var raw) != LicenseLoadStatus.Loaded || raw is null)
+            if (_pendingStore.TryLoad(out var raw) != LicenseLoadResult.Present || raw is null)
                 return null;
             try
             {
@@ -209,7 +209,7 @@ public sealed class LicenseManager
     {
         // Keys of four characters or fewer would be shown entirely by the mask, so none is
         // returned.
-        if (_keyStore.TryLoad(out var key) is not LicenseLoadStatus.Loaded || key is null || key.Length <= 4)
+        if (_keyStore.TryLoad(out var key) is not LicenseLoadResult.Present || key is null || key.Length <= 4)
             return null;
         return "••••••••-" + key[^4..];
     }

@@ -75,7 +75,7 @@ public sealed class LicenseStore
             token = Encoding.UTF8.GetString(raw);
             // A blob that decrypts to blank text is treated as absent, matching Save's refusal to
             // write blanks.
-            return string.IsNullOrWhiteSpace(token) ? LicenseLoadResult.Absent : LicenseLoadResult.Loaded;
+            return string.IsNullOrWhiteSpace(token) ? LicenseLoadResult.Absent : LicenseLoadResult.Present;
         }
         catch (CryptographicException)
         {

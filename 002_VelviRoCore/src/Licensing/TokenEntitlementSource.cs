@@ -40,7 +40,7 @@ public sealed class TokenEntitlementSource : IEntitlementSource
     {
         var load = _store.TryLoad(out var raw);
         // Anything short of a parsed file, including missing or set-aside, is the free tier.
-        if (load != StoreLoad.Parsed || raw is null)
+        if (load != LicenseLoadResult.Present || raw is null)
         {
             return LicenseState.Free;
         }

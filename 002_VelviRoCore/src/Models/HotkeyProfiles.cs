@@ -138,9 +138,9 @@ public sealed partial class HotkeyProfiles : ObservableObject
 		var outcome = JsonPersistence.LoadObjectGuarded<HotkeyProfilesData>(_profilesFilePath);
 		switch (outcome.Status)
 		{
-			case LoadStatus.NotFound:
+			case LoadStatus.Missing:
 				return;
-			case LoadStatus.Healthy:
+			case LoadStatus.Loaded:
 			case LoadStatus.Partial:
 				if (outcome.Status == LoadStatus.Partial)
 					_logger.LogWarning(

@@ -331,7 +331,7 @@ public sealed partial class ModelManager : ObservableObject
             case LoadStatus.Missing:
                 return; // first run
 
-            case LoadStatus.Healthy:
+            case LoadStatus.Loaded:
             case LoadStatus.Partial:
                 // Partial still enables saving: the next save writes back only the kept models,
                 // and the original stays available at the quarantine path if the copy succeeded.

@@ -138,9 +138,9 @@ namespace VelviRo.Core.Models
             {
                 case LoadStatus.Missing:
                     return;
-                // Recovered and Partial share this path; only Partial is logged, because entries
+                // Loaded and Partial share this path; only Partial is logged, because entries
                 // were dropped.
-                case LoadStatus.Recovered:
+                case LoadStatus.Loaded:
                 case LoadStatus.Partial:
                     if (outcome.Status == LoadStatus.Partial)
                     {

@@ -341,7 +341,7 @@ public sealed class TranscriptionHistory : ObservableObject
                 // First run: nothing to load.
                 return;
 
-            case LoadStatus.Ok:
+            case LoadStatus.Loaded:
             case LoadStatus.Partial:
                 // Partial data is still adopted and saves stay on, so the dropped entries survive
                 // only in the copied original.
