@@ -107,15 +107,12 @@ public static class JsonPersistence
     public static void Save<T>(string path, T value, JsonSerializerOptions? options = null) =>
         SaveText(path, JsonSerializer.Serialize(value, options));
 
-    /// <summary>Writes the text beside the file, forces it to disk and moves it over the file.</summary>
-    public static void SaveText(string path, string text)
-    {
-        var directory = Path.GetDirectoryName(path);
-        if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
-        var temp = path + ".saving";
-        WriteDurably(temp, Encoding.UTF8.GetBytes(text));
-        File.Move(temp, path, overwrite: true);
-    }
+    /// <summary>
+    /// Writes the text beside the file, forces it to disk and moves it over the file, through
+    /// <see cref="Licensing.ProtectedBlobFile.Write"/>.
+    /// </summary>
+    public static void SaveText(string path, string text) =>
+        Licensing.ProtectedBlobFile.Write(path, Encoding.UTF8.GetBytes(text));
 
     /// <summary>Writes the bytes and flushes them through the OS cache before returning.</summary>
     public static void WriteDurably(string path, byte[] bytes)
