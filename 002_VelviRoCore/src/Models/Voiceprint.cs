@@ -11,14 +11,14 @@ public static class VoiceprintStack
     /// The name of the embedding model behind <paramref name="model"/>.
     /// </summary>
     public static string ModelName(SpeakerEmbeddingModel model) =>
-        model == SpeakerEmbeddingModel.ResNet34 ? "wespeaker_resnet34" : "wespeaker_resnet293";
+        model == SpeakerEmbeddingModel.Fast ? "wespeaker_resnet34" : "wespeaker_resnet293";
 
     /// <summary>
     /// The ResNet34 string is spelled out rather than built from FrontEnd, so changing FrontEnd
     /// leaves it unchanged.
     /// </summary>
     public static string For(SpeakerEmbeddingModel model) =>
-        model == SpeakerEmbeddingModel.ResNet34
+        model == SpeakerEmbeddingModel.Fast
             ? "wespeaker-resnet34-LM/fbank80-int16-cmn/v1"
             : Current;
 
@@ -119,13 +119,13 @@ public sealed class VoiceprintImportPlan
     public required IReadOnlyList<VoiceprintImportItem> Items { get; init; }
 
     /// <summary>
-    /// Counts are recomputed from Items on every read; NeedDecisionCount covers only Similar and
-    /// Rename rows.
+    /// Counts are recomputed from Items on every read; NeedDecisionCount covers only SameVoice and
+    /// SameName rows.
     /// </summary>
     public int NewCount => Items.Count(i => i.Class == VoiceprintImportClass.New);
     public int AlreadyHereCount => Items.Count(i => i.Class == VoiceprintImportClass.SameId);
     public int NeedDecisionCount => Items.Count(i => i.Class
-        is VoiceprintImportClass.Similar or VoiceprintImportClass.Rename);
+        is VoiceprintImportClass.SameVoice or VoiceprintImportClass.SameName);
 }
 
 /// <summary>
