@@ -1236,7 +1236,7 @@ public sealed class SpeakerClusterer
         return result;
     }
 
-    private static double[][] ExtractAndNormalize(double[][] allFeatures, int n, int k)
+    internal static double[][] ExtractAndNormalize(double[][] allFeatures, int n, int k)
     {
         var normalized = new double[n][];
         for (var i = 0; i < n; i++)
@@ -1345,7 +1345,7 @@ public sealed class SpeakerClusterer
         return sum / used;
     }
 
-    private static int[] KMeans(double[][] data, int k, int maxIterations = 100, int restarts = 10)
+    internal static int[] KMeans(double[][] data, int k, int maxIterations = 100, int restarts = 10)
     {
         var n = data.Length;
         var dim = data[0].Length;
