@@ -77,14 +77,19 @@ public sealed class SpeakerDiarizer : IDisposable
 
         var windows = new List<SpeechSegment>();
         var parents = new List<int>();
+        // A stretch's windows run from firstWindow[i] up to firstWindow[i + 1].
+        var firstWindow = new int[speech.Count + 1];
         for (var i = 0; i < speech.Count; i++)
         {
+            firstWindow[i] = windows.Count;
             foreach (var window in Windows(speech[i]))
             {
                 windows.Add(window);
                 parents.Add(i);
             }
         }
+
+        firstWindow[speech.Count] = windows.Count;
 
         progress?.Invoke((DiarizationStage.IdentifyingSpeakers, 0));
         var embedded = await _embedder.ExtractEmbeddingsAsync(
@@ -114,8 +119,9 @@ public sealed class SpeakerDiarizer : IDisposable
         var turns = new List<DiarizedSegment>();
         for (var i = 0; i < speech.Count; i++)
         {
-            var own = Enumerable.Range(0, windows.Count).Where(w => parents[w] == i).ToList();
-            turns.AddRange(Turns(speech[i], own.Select(w => windows[w]).ToList(), own.Select(w => speakerOfWindow[w]).ToList(), minSegmentDuration));
+            var count = firstWindow[i + 1] - firstWindow[i];
+            turns.AddRange(Turns(speech[i], windows.GetRange(firstWindow[i], count),
+                speakerOfWindow.AsSpan(firstWindow[i], count).ToArray(), minSegmentDuration));
         }
 
         progress?.Invoke((DiarizationStage.Clustering, 1));
@@ -150,7 +156,7 @@ public sealed class SpeakerDiarizer : IDisposable
     /// neighbouring pieces of one speaker join. A stretch with no embedded window gives no turn.
     /// </summary>
     private static IEnumerable<DiarizedSegment> Turns(
-        SpeechSegment stretch, List<SpeechSegment> windows, List<int?> speakers, double minSegmentDuration)
+        SpeechSegment stretch, List<SpeechSegment> windows, int?[] speakers, double minSegmentDuration)
     {
         var embedded = Enumerable.Range(0, windows.Count).Where(w => speakers[w].HasValue).ToList();
         if (embedded.Count == 0)
@@ -203,16 +209,14 @@ public sealed class SpeakerDiarizer : IDisposable
         var centroids = new Dictionary<int, float[]>();
         foreach (var group in Enumerable.Range(0, embedded.Count).GroupBy(j => assignments[j]))
         {
+            // The embedder's vectors are already unit length, so their sum points at the centroid.
             var sum = new float[embedded[group.First()].Vector.Length];
             foreach (var j in group)
             {
-                var vector = embedded[j].Vector;
-                var norm = MathF.Sqrt(vector.Sum(v => v * v));
-                for (var d = 0; d < sum.Length; d++) sum[d] += norm > 1e-10f ? vector[d] / norm : 0f;
+                for (var d = 0; d < sum.Length; d++) sum[d] += embedded[j].Vector[d];
             }
 
-            var length = MathF.Sqrt(sum.Sum(v => v * v));
-            centroids[group.Key] = sum.Select(v => length > 1e-10f ? v / length : v).ToArray();
+            centroids[group.Key] = SpeakerEmbedder.L2Normalize(sum);
         }
 
         return centroids;

@@ -412,7 +412,7 @@ public sealed class SpeakerEmbedder : IDisposable
         return window;
     }
 
-    private static float[] L2Normalize(float[] vector)
+    internal static float[] L2Normalize(float[] vector)
     {
         float norm = 0;
         for (int i = 0; i < vector.Length; i++)

@@ -26,7 +26,7 @@ public sealed class VBxClusterer
         var n = embeddings.Count;
         if (n == 0) return new ClusterResult(Array.Empty<int>(), 0);
 
-        var x = embeddings.Select(e => Normalize(e.Vector)).ToArray();
+        var x = embeddings.Select(e => SpeakerEmbedder.L2Normalize(e.Vector).Select(v => (double)v).ToArray()).ToArray();
         var dim = x[0].Length;
         var k = Math.Clamp(maxSpeakers, 1, n);
         var labels = initialLabels ?? SpeakerClusterer.KMeans(x, k);
@@ -106,12 +106,6 @@ public sealed class VBxClusterer
         var ids = new Dictionary<int, int>();
         var assignments = gamma.Select(g => ArgMax(g)).Select(s => ids.TryGetValue(s, out var id) ? id : ids[s] = ids.Count).ToArray();
         return new ClusterResult(assignments, ids.Count);
-    }
-
-    private static double[] Normalize(float[] vector)
-    {
-        var norm = Math.Sqrt(vector.Sum(v => (double)v * v));
-        return vector.Select(v => norm > 1e-10 ? v / norm : v).ToArray();
     }
 
     /// <summary>Mean squared distance per dimension of each embedding to its cluster's centre.</summary>

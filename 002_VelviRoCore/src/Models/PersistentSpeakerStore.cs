@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using VelviRo.Core.Diarization;
 using VelviRo.Core.Utilities;
 
 namespace VelviRo.Core.Models;
@@ -91,7 +92,7 @@ public sealed class PersistentSpeakerStore
         var speaker = new PersistentSpeaker
         {
             DisplayName = name.Trim(),
-            Embedding = embedding.Length == 0 ? Array.Empty<float>() : Normalized(embedding),
+            Embedding = SpeakerEmbedder.L2Normalize(embedding),
             UserRenamed = true,
         };
         lock (_gate)
@@ -119,22 +120,16 @@ public sealed class PersistentSpeakerStore
     {
         if (voice.Length == 0) return;
         if (speaker.Embedding.Length == 0)
-            speaker.Embedding = Normalized(voice);
+            speaker.Embedding = SpeakerEmbedder.L2Normalize(voice);
         else if (speaker.Embedding.Length == voice.Length)
         {
-            var unit = Normalized(voice);
+            var unit = SpeakerEmbedder.L2Normalize(voice);
             var mean = new float[voice.Length];
             for (int i = 0; i < mean.Length; i++)
                 mean[i] = speaker.Embedding[i] * speaker.ConfidenceCount + unit[i] * sightings;
-            speaker.Embedding = Normalized(mean);
+            speaker.Embedding = SpeakerEmbedder.L2Normalize(mean);
         }
         speaker.ConfidenceCount += sightings;
-    }
-
-    private static float[] Normalized(float[] v)
-    {
-        double norm = Math.Sqrt(v.Sum(x => (double)x * x));
-        return norm == 0 ? (float[])v.Clone() : v.Select(x => (float)(x / norm)).ToArray();
     }
 
     private void Save()
