@@ -126,7 +126,8 @@ public static class CallWindowFinder
 
 		// A main app with a rule first gets a meeting-class window. If none is found, the rule
 		// still removes windows it marks as never the meeting from the general ranking below.
-		if (MeetingRuleFor(session.ImageName) is { } rule)
+		var rule = MeetingRuleFor(session.ImageName);
+		if (rule != null)
 		{
 			var meeting = MeetingWindow(windows, family, rule, foreground);
 			if (meeting != null)

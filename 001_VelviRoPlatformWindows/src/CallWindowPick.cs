@@ -47,7 +47,7 @@ public sealed record CallWindowPick(
                 $"the {app} meeting window {window} - " +
                 $"{System.IO.Path.GetFileNameWithoutExtension(HelperImage)} holds the call's audio, " +
                 $"and the {app} in its session shows the meeting (its parent is not {app})",
-            CallWindowReason.BrowserForeground =>
+            CallWindowReason.BestWindowForeground =>
                 $"the {app} window {window} in the foreground - no {app} window's title looks like the call",
             _ => $"the {app} window {window} used last - no {app} window's title looks like the call",
         };
