@@ -3,7 +3,6 @@
  * call's screen is known and more than one display is connected. Label appends a non-blank name,
  * trimmed, in parentheses: " Left " gives "Record Video (Left)".
  */
-using ScreenRecorder;
 
 namespace VelviRo.Platform.Windows;
 

@@ -745,7 +745,7 @@ public sealed class ScreenRecorder : IDisposable
             if (playAt is not { } pts) return;
             // The WinRT surface is reached as a D3D11 texture through
             // IDirect3DDxgiInterfaceAccess.
-            var access = frame.Surface.As<IDirect3DDxgiInterfaceAccess>();
+            var access = CastExtensions.As<IDirect3DDxgiInterfaceAccess>(frame.Surface);
             var id3d11texIid = new Guid("6F15AAF2-D208-4E89-9AB4-489535D34F9C");
             using var textured = new ID3D11Texture2D(access.GetInterface(ref id3d11texIid));
             var desc = textured.Description;
@@ -760,7 +760,7 @@ public sealed class ScreenRecorder : IDisposable
             // Classify compares the live content size and the texture size with the starting size,
             // then picks a copy path or reports that the frame would render black.
             var use = VideoFrameFit.Classify(liveW, liveH, sw, sh, _srcWidth, _srcHeight);
-            if (use == FrameUse.WouldRenderBlack) { FramesSkippedForSize++; return; }
+            if (use == FrameUse.Skip) { FramesSkippedForSize++; return; }
 
             // The staging texture follows the captured texture's size. It is copied from the
             // captured texture's description but made CPU-readable and given no bind flags.
@@ -793,7 +793,7 @@ public sealed class ScreenRecorder : IDisposable
                         byte* dst = (byte*)buffer;
                         // A frame whose size differs from the starting size is fitted into the
                         // output; the plan is cached for each live size.
-                        if (use == FrameUse.FitsAtGreaterScale)
+                        if (use == FrameUse.Fit)
                         {
                             if (_fitPlan is null || !_fitPlan.IsFor(liveW, liveH)) _fitPlan = FitPlan.For(liveW, liveH, _width, _height);
                             VideoFrameFit.Render(src, (int)mapped.RowPitch, _fitPlan, dst);
@@ -904,7 +904,7 @@ public sealed class ScreenRecorder : IDisposable
         fit = VideoFrameFit.Fit(size.Width, size.Height, _width, _height);
         // A size other than the starting one is described by how Fit places it; the starting size
         // means the original copy path applies again.
-        layout = VideoFrameFit.Classify(size.Width, size.Height, size.Width, size.Height, _srcWidth, _srcHeight) != FrameUse.SameSize
+        layout = VideoFrameFit.Classify(size.Width, size.Height, size.Width, size.Height, _srcWidth, _srcHeight) != FrameUse.AsStarted
             ? fit.Fills(_width, _height)
                 ? "the whole screen is scaled to fill it"
                 : $"the whole screen is scaled into {fit.Width}x{fit.Height} at {fit.X},{fit.Y} with black bars"
