@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.Logging;
-using VelviRo.Core.Services;
-using VelviRo.Core.SpeakerDiarization;
 
 namespace VelviRo.Core.Models;
 

@@ -3,8 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.Logging;
-using VelviRo.Core.Analytics;
-using VelviRo.Core.Analytics.Diarization;
 using VelviRo.Core.Transcription;
 using VelviRo.Core.Utilities;
 

@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using CommunityToolkit.Mvvm.ComponentModel;
-using VelviRo.Core.Recording;
 using VelviRo.Core.Transcription;
 
 namespace VelviRo.Core.Models;

@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.Logging;
 using VelviRo.Core.Audio;
-using VelviRo.Core.Helpers;
 using VelviRo.Core.Transcription;
 
 namespace VelviRo.Core.Models;

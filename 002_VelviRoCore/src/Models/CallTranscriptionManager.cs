@@ -443,44 +443,6 @@ public sealed partial class CallTranscriptionManager : ObservableObject
     }
 
     /// <summary>
-    /// Writes the recording's voice cache: into the library folder of a library file,
-    /// otherwise into the import's folder. Returns the import folder's path when the
-    /// cache was written there, or when nothing was written into a reused folder;
-    /// null otherwise.
-    /// </summary>
-    private async Task<string?> WriteVoiceCacheAsync(
-        string filePath,
-        ImportFolderTarget? import,
-        ISpeakerDiarizer diarizer)
-    {
-        // A library file takes its cache in its own library folder. The return is null even when
-        // the write succeeded.
-        var folder = RecordingsLibrary.FolderFor(filePath);
-        if (folder is not null)
-        {
-            await WriteVoiceCacheFilesAsync(folder, diarizer);
-            return null;
-        }
-        // An import with no folder writes no cache.
-        if (import is null)
-        {
-            return null;
-        }
-
-        // A true result means cache files were written. The folder path is then returned so the
-        // caller can link the item to it.
-        if (await WriteVoiceCacheFilesAsync(import.Folder, diarizer))
-        {
-            _logger.LogInformation("voice cache for {FileName} written to {Folder}",
-                Path.GetFileName(filePath), import.Folder.Path);
-            return import.Folder.Path;
-        }
-
-        // Nothing written: a reused folder is still reported, a freshly allocated one is not.
-        return import.Allocated ? null : import.Folder.Path;
-    }
-
-    /// <summary>
     /// The override takes precedence over settings and is used as the exact root. Without either
     /// one there is no library.
     /// </summary>
