@@ -208,14 +208,14 @@ public sealed partial class CallTranscriptionManager : ObservableObject
                 // The local function captures `clusterSegs`, so the first decode and any retry are
                 // both mapped against the same speaker clusters.
                 List<DiarizedSegment> MapToSpeakers(TranscriptionResult decoded) =>
-                    WhisperFirstMapper.Map(ToMapperSegments(decoded), clusterSegs).ToList();
+                    WhisperFirstMapper.Map(ToWhisperSegments(decoded), clusterSegs).ToList();
 
                 var segments = MapToSpeakers(result);
                 // Coverage is judged on a separate mapping that passes an extra 0.05 argument and
                 // uses only its text. The speaker assignment kept in `segments` comes from the
                 // default mapping above.
                 var coverage = CoverageGuard.Judge(
-                    WhisperFirstMapper.Map(ToMapperSegments(result), clusterSegs, 0.05).Select(s => s.Text),
+                    WhisperFirstMapper.Map(ToWhisperSegments(result), clusterSegs, 0.05).Select(s => s.Text),
                     CoverageGuard.IsTimedDecode(engine, result),
                     diarized.Select(d => new CoverageGuard.TimeRange(d.StartTime, d.EndTime)));
                 if (coverage.Retry)
@@ -292,9 +292,9 @@ public sealed partial class CallTranscriptionManager : ObservableObject
                     ReportPhase(CallTranscriptionState.IdentifyingSpeakers, 1);
                 }
 
-                // The raw transcript is taken from `result`, which may now be the retry, and it is
-                // taken before repetition suppression removes any segments.
-                var rawTranscript = RawTranscriptOf(result);
+                // The language is taken from `result`, which may now be the retry; it goes into the
+                // recording folder's metadata.
+                var primaryLanguage = DetectedLanguage(result);
                 int countBefore = segments.Count;
                 int charsBefore = segments.Sum(s => s.Text.Length);
                 segments = RepetitionSuppressor.Suppress(segments, 5, 2);
@@ -434,8 +434,8 @@ public sealed partial class CallTranscriptionManager : ObservableObject
                 // written recording folder and a staged file all exist.
                 if (target != null && recordingFolder != null && stagedAudio != null)
                     AdoptStagedRecognitionAudio(item, target.Folder, stagedAudio, filePath, durationSeconds);
-                RefreshImportFolder(item, true, rawTranscript, plan?.StartedAt);
-                RefreshRecordingMetadata(item, filePath, rawTranscript);
+                RefreshImportFolder(item, true, primaryLanguage, plan?.StartedAt);
+                RefreshRecordingMetadata(item, filePath, primaryLanguage);
 
                 // The history entry holds the speaker lines joined by single spaces, without
                 // speaker labels.

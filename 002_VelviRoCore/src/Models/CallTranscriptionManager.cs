@@ -98,8 +98,8 @@ public sealed partial class CallTranscriptionManager : ObservableObject
             // WasCancelled. Any other exception still passes through the finally blocks and then
             // propagates.
             outcome = await Task.Run(
-                () => RunWhisperFirstAsync(filePath, audioExtractor, diarizer, engineFactory, picked, ct,
-                    replaceItemId),
+                () => RunWhisperFirstJobAsync(filePath, picked, engineFactory, audioExtractor, diarizer,
+                    replaceItemId, ct),
                 ct).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)

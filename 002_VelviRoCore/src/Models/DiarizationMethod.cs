@@ -16,3 +16,16 @@ public enum SpeakerEmbeddingModel
     Fast = 0,
     Precise = 1,
 }
+
+public static class DiarizationMethodExtensions
+{
+    /// <summary>The method's name as a transcript records it.</summary>
+    public static string DisplayName(this DiarizationMethod method) => method switch
+    {
+        DiarizationMethod.Spectral => "Spectral",
+        DiarizationMethod.CosineThreshold => "Cosine threshold",
+        DiarizationMethod.TwoPassRefinement => "Two-pass refinement",
+        DiarizationMethod.Vbx => "VBx",
+        _ => method.ToString(),
+    };
+}

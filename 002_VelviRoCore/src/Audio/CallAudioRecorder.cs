@@ -1,0 +1,16 @@
+using NAudio.Wave;
+
+namespace VelviRo.Core.Audio;
+
+/// <summary>Writes a call's audio to disk.</summary>
+public static class CallAudioRecorder
+{
+    public const int SampleRate = 16_000;
+
+    /// <summary>Writes 16 kHz mono samples as a 16-bit PCM WAV file.</summary>
+    public static void WriteWav(string path, float[] samples)
+    {
+        using var writer = new WaveFileWriter(path, new WaveFormat(SampleRate, 16, 1));
+        writer.WriteSamples(samples, 0, samples.Length);
+    }
+}
