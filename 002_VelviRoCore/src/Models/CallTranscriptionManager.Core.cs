@@ -7,7 +7,6 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -219,16 +218,13 @@ public sealed partial class CallTranscriptionManager : ObservableObject
     private static DateTimeOffset LocalTime(DateTime utc) =>
         new DateTime(DateTime.SpecifyKind(utc, DateTimeKind.Utc).Ticks, DateTimeKind.Utc).ToLocalTime();
 
-    /// <summary>The recording time a file name carries as yyyy-MM-dd_HH-mm-ss (local time), as UTC.</summary>
-    private static DateTime? RecordedAtFromPath(string filePath)
-    {
-        var match = Regex.Match(Path.GetFileNameWithoutExtension(filePath), @"\d{4}-\d{2}-\d{2}[_ T]\d{2}[-.]\d{2}[-.]\d{2}");
-        if (!match.Success) return null;
-        var text = Regex.Replace(match.Value, @"[_ T]", " ").Replace('.', '-');
-        return DateTime.TryParseExact(text, "yyyy-MM-dd HH-mm-ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var local)
-            ? local.ToUniversalTime()
-            : null;
-    }
+    /// <summary>
+    /// The recording time a library file's folder name carries (the names RecordingNameFormatter
+    /// generates, in local time), as UTC.
+    /// </summary>
+    private static DateTime? RecordedAtFromPath(string filePath) =>
+        RecordingNameFormatter.TryParseFolderDate(Path.GetFileName(Path.GetDirectoryName(filePath)) ?? string.Empty)
+            ?.ToUniversalTime();
 
     /// <summary>Seconds of diarized speech per cluster.</summary>
     private static Dictionary<int, double> SecondsByCluster(IEnumerable<DiarizedSegment> diarized) =>
