@@ -195,10 +195,10 @@ public sealed partial class CallTranscriptionManager : ObservableObject
         lock (_resultsWriteLock)
         {
             if (Results.Any(r => string.Equals(r.SourceFilePath, filePath, StringComparison.OrdinalIgnoreCase))) return;
-            Results = new List<CallTranscriptionItem>(Results.Count + 1)
+            Results = Results.Prepend(new CallTranscriptionItem
             {
-                new() { FileName = Path.GetFileName(filePath), SourceFilePath = filePath, Timestamp = DateTime.UtcNow },
-            }.Concat(Results).ToList();
+                FileName = Path.GetFileName(filePath), SourceFilePath = filePath, Timestamp = DateTime.UtcNow,
+            }).ToList();
         }
         _logger.LogInformation("{FileName} listed without a transcript: {Reason}", Path.GetFileName(filePath), reason);
         await SaveResultsAsync().ConfigureAwait(false);
@@ -216,7 +216,7 @@ public sealed partial class CallTranscriptionManager : ObservableObject
         item.Segments.OrderBy(s => s.StartTime).Select(s => s.SpeakerId).Distinct().ToList();
 
     private static DateTimeOffset LocalTime(DateTime utc) =>
-        new DateTime(DateTime.SpecifyKind(utc, DateTimeKind.Utc).Ticks, DateTimeKind.Utc).ToLocalTime();
+        new DateTimeOffset(DateTime.SpecifyKind(utc, DateTimeKind.Utc)).ToLocalTime();
 
     /// <summary>
     /// The recording time a library file's folder name carries (the names RecordingNameFormatter
