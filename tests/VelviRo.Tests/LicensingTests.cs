@@ -64,4 +64,12 @@ public class LicensingTests
         Assert.True(meter.IsBlocked);
         Assert.Contains(Directory.GetFiles(Dir), f => f.Contains("tampered.ledger.unreadable-"));
     }
+
+    [Fact]
+    public void RecordingFolderSpendsOneCreditWithOrWithoutTrailingSeparators()
+    {
+        var folder = Path.Combine(Dir, "rec");
+
+        Assert.Equal(UsageMeter.CreditKeyForRecordingFolder(folder), UsageMeter.CreditKeyForRecordingFolder(folder + "//"));
+    }
 }

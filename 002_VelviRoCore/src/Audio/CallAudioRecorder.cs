@@ -7,10 +7,10 @@ public static class CallAudioRecorder
 {
     public const int SampleRate = 16_000;
 
-    /// <summary>Writes 16 kHz mono samples as a 16-bit PCM WAV file.</summary>
+    /// <summary>Writes 16 kHz mono samples as a 16-bit PCM WAV file, clamped to [-1, 1].</summary>
     public static void WriteWav(string path, float[] samples)
     {
         using var writer = new WaveFileWriter(path, new WaveFormat(SampleRate, 16, 1));
-        writer.WriteSamples(samples, 0, samples.Length);
+        writer.WriteSamples(Array.ConvertAll(samples, s => Math.Clamp(s, -1f, 1f)), 0, samples.Length);
     }
 }

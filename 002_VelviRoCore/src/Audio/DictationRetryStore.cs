@@ -278,7 +278,7 @@ public sealed class DictationRetryStore
             // buffer.
             if (Matches(data, offset, "fmt ") && offset + 8 + 16 <= data.Length)
             {
-                format = BitConverter.ToInt16(data, offset + 10);
+                format = BitConverter.ToInt16(data, offset + 8);
                 bits = BitConverter.ToInt16(data, offset + 22);
             }
             else if (Matches(data, offset, "data"))

@@ -98,7 +98,7 @@ public sealed class UsageMeter : IUsageMeter
 
     /// <summary>The credit a recording folder spends, kept apart from any file's.</summary>
     public static string CreditKeyForRecordingFolder(string folderPath) =>
-        Key("folder:", Path.TrimEndingDirectorySeparator(folderPath));
+        Key("folder:", Path.TrimEndingDirectorySeparator(Path.GetFullPath(folderPath)));
 
     /// <summary>Video for the extensions the app lists as video, audio for everything else.</summary>
     public static TranscriptionKind KindForSource(string sourcePath) =>

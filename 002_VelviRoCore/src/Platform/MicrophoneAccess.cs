@@ -9,6 +9,9 @@ namespace VelviRo.Core.Platform;
 /// </summary>
 public enum MicOpenOutcome
 {
+    /// <summary>No open was tried; the stored settings decide.</summary>
+    NotAttempted = 0,
+
     /// <summary>The device opened.</summary>
     Succeeded,
 
@@ -277,7 +280,7 @@ public static class MicrophoneAccessClassifier
             NotBlocking(facts.UserConsent) &&
             NotBlocking(facts.DesktopAppConsent) &&
             NotBlocking(facts.ThisAppConsent);
-        // Some value has to say Allow explicitly; Unspecified everywhere is not enough to claim
+        // Some value has to say Allow explicitly; Unreadable everywhere is not enough to claim
         // access.
         var explicitAllow =
             facts.UserConsent == ConsentSetting.Allow ||
@@ -303,7 +306,7 @@ public static class MicrophoneAccessClassifier
     /// Whether this consent value leaves the microphone unblocked.
     /// </summary>
     private static bool NotBlocking(ConsentSetting setting) =>
-        setting is ConsentSetting.Allow or ConsentSetting.Absent;
+        setting is ConsentSetting.Allow or ConsentSetting.Unreadable;
 
     /// <summary>
     /// The title and body are fixed here; callers supply only the evidence and the diagnostic.
