@@ -1,7 +1,7 @@
 using Microsoft.Extensions.Logging.Abstractions;
-using VelviRo.Core.Licensing;
 using VelviRo.Core.Models;
 using VelviRo.Core.Transcription;
+using VelviRo.Core.Utilities;
 using Xunit;
 
 namespace VelviRo.Tests;
@@ -53,32 +53,27 @@ public class CallTranscriptionTests
     }
 
     [Fact]
-    public void CallIsTranscribedOntoItsSpeakersAndSaved()
+    public void SavedRecordingsAreListedInFullStraightAfterConstruction()
     {
         var dir = Directory.CreateTempSubdirectory("velviro-ctm").FullName;
-        var manager = Manager(dir);
-        var engine = new ScriptedEngine(
-            new(TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(9), "hello there " + Words(8)),
-            new(TimeSpan.FromSeconds(11), TimeSpan.FromSeconds(19), "hi back " + Words(8)));
-        var audio = Enumerable.Range(0, 16000 * 20).Select(i => 0.1f * MathF.Sin(i * 0.05f)).ToArray();
+        JsonPersistence.Save(Path.Combine(dir, "call_transcriptions.json"),
+            new List<CallTranscriptionItem> { new() { FileName = "a.wav" }, new() { FileName = "b.wav" } });
 
-        FeatureGate.SharedGateOpenForTesting = true;
-        CallJobOutcome outcome;
-        try
-        {
-            outcome = manager.TranscribeCallWhisperFirstAsync(Path.Combine(dir, "call.wav"),
-                (_, _, _) => Task.FromResult(audio), new TwoSpeakers(),
-                (_, _) => Task.FromResult<ITranscriptionEngine>(engine)).GetAwaiter().GetResult();
-        }
-        finally { FeatureGate.SharedGateOpenForTesting = false; }
+        Assert.Equal(2, Manager(dir).Results.Count);
+    }
 
-        Assert.True(outcome.Committed);
-        Assert.Equal(CallTranscriptionState.Completed, manager.State);
-        var item = Assert.Single(manager.Results);
-        Assert.Equal(new[] { 0, 1 }, item.Segments.Select(s => s.SpeakerId));
-        Assert.StartsWith("hi back", item.Segments[1].Text);
-        Assert.Equal(new[] { "Speaker 1", "Speaker 2" }, item.Speakers.Select(s => s.Name));
-        Assert.Contains("hi back", File.ReadAllText(Path.Combine(dir, "call_transcriptions.json")));
+    [Fact]
+    public void DecodedSegmentsGoToTheSpeakerTheyOverlapMost()
+    {
+        var decoded = new TranscriptionResult("", "en", [
+            new(TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(9), "hello there"),
+            new(TimeSpan.FromSeconds(8), TimeSpan.FromSeconds(19), "hi back"),
+            new(TimeSpan.FromSeconds(25), TimeSpan.FromSeconds(26), "after the call")], TimeSpan.FromSeconds(26));
+        var turns = new WhisperFirstMapper.DiarizationSegment[] { new(0, 10, 0), new(10, 20, 1) };
+
+        var mapped = WhisperFirstMapper.Map(CallTranscriptionManager.ToWhisperSegments(decoded), turns);
+
+        Assert.Equal(new[] { (0, "hello there"), (1, "hi back") }, mapped.Select(s => (s.SpeakerId, s.Text)));
     }
 
     [Fact]

@@ -107,8 +107,14 @@ public sealed partial class CallTranscriptionManager : ObservableObject
         _loaded = Task.Run(LoadResults);
     }
 
-    /// <summary>Every transcribed or listed recording, newest first. Replaced, never changed in place.</summary>
-    public List<CallTranscriptionItem> Results { get; private set; } = new();
+    private List<CallTranscriptionItem> _results = new();
+
+    /// <summary>Every transcribed or listed recording, newest first, read once the saved list has loaded. Replaced, never changed in place.</summary>
+    public List<CallTranscriptionItem> Results
+    {
+        get { EnsureLoaded(); return _results; }
+        private set => _results = value;
+    }
 
     /// <summary>The languages the user picked for calls; empty leaves the model's own setting.</summary>
     public List<string> CallLanguages { get; } = new();
