@@ -3,12 +3,31 @@ using System.Runtime.InteropServices;
 namespace VelviRo.Core.Transcription;
 
 /// <summary>
-/// Whisper ASR engine over the native whisper.cpp library shipped beside the executable (see
-/// <see cref="NativeLibraryCheck"/>), driven through the interop types in WhisperCppHost.
+/// Whisper ASR engine over the native whisper.cpp library, driven through the interop types in
+/// WhisperCppHost. The library comes from the build's runtimes/&lt;os&gt;-&lt;arch&gt;/ folder (the
+/// Whisper.net.Runtime natives), else from beside the executable (see <see cref="NativeLibraryCheck"/>).
 /// </summary>
 public sealed class WhisperEngine : ITranscriptionEngine
 {
     private const string Lib = "whisper";
+
+    static WhisperEngine() =>
+        NativeLibrary.SetDllImportResolver(typeof(WhisperEngine).Assembly, (name, _, _) => name == Lib ? LoadBundled() : 0);
+
+    /// <summary>
+    /// Loads the ggml libraries before whisper itself: the Linux builds ask for them by a soname
+    /// (".so.0") that no file carries, which a library already loaded answers. 0 leaves the default search.
+    /// </summary>
+    private static nint LoadBundled()
+    {
+        var dir = Path.Combine(AppContext.BaseDirectory, "runtimes", (OperatingSystem.IsWindows() ? "win-" : "linux-")
+            + RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant());
+        nint handle = 0;
+        foreach (var name in new[] { "ggml-base-whisper", "ggml-cpu-whisper", "ggml-whisper", Lib })
+            if (!NativeLibrary.TryLoad(Path.Combine(dir, OperatingSystem.IsWindows() ? name + ".dll" : $"lib{name}.so"), out handle))
+                return 0;
+        return handle;
+    }
 
     [DllImport(Lib)] private static extern nint whisper_context_default_params_by_ref();
     [DllImport(Lib)] private static extern void whisper_free_context_params(nint p);
@@ -27,6 +46,9 @@ public sealed class WhisperEngine : ITranscriptionEngine
     [DllImport(Lib)] private static extern nint whisper_lang_str(int id);
     [DllImport(Lib)] private static extern int whisper_pcm_to_mel(nint ctx, float[] samples, int n, int threads);
     [DllImport(Lib)] private static extern int whisper_lang_auto_detect(nint ctx, int offsetMs, int threads, float[] probs);
+
+    /// <summary>The log-prob bar below which a high-recall decode still falls back to a higher temperature.</summary>
+    private const float HighRecallLogprobThold = -1.5f;
 
     /// <summary>Serializes loading, decoding and unloading on the one native context.</summary>
     private readonly SemaphoreSlim _semaphore = new(1, 1);
@@ -66,7 +88,8 @@ public sealed class WhisperEngine : ITranscriptionEngine
         try
         {
             if (_ctx == 0) throw new InvalidOperationException("No Whisper model is loaded.");
-            var p = DefaultParams(options.BeamSize > 0 ? WhisperSamplingStrategy.BeamSearch : WhisperSamplingStrategy.Greedy);
+            var beam = options.BeamSize > 0 && !options.HighRecall;
+            var p = DefaultParams(beam ? WhisperSamplingStrategy.BeamSearch : WhisperSamplingStrategy.Greedy);
             p.NThreads = options.EffectiveThreadCount;
             p.Translate = options.Translate;
             p.NoTimestamps = options.NoTimestamps;
@@ -78,15 +101,31 @@ public sealed class WhisperEngine : ITranscriptionEngine
             p.TemperatureInc = options.TemperatureIncrement;
             p.MaxInitialTs = options.MaxInitialTimestamp;
             p.LengthPenalty = options.LengthPenalty;
-            if (options.BeamSize > 0) p.BeamSearchBeamSize = options.BeamSize;
-            p.Language = Utf8(options.Language, strings);
+            if (beam) p.BeamSearchBeamSize = options.BeamSize;
+            // Temperature fallback keeps its entropy (compression-ratio) exit; permissive decoding
+            // drops the no-speech and log-prob exits, high recall keeps a lenient log-prob one.
+            if (options.PermissiveDecoding || options.HighRecall) p.NoSpeechThold = float.PositiveInfinity;
+            if (options.PermissiveDecoding) p.LogprobThold = float.NegativeInfinity;
+            if (options.HighRecall)
+            {
+                p.GreedyBestOf = 1;
+                p.LogprobThold = HighRecallLogprobThold;
+            }
+            var ctx = _ctx;
+            var decodeLanguage = options.Language;
+            // Auto within preferred languages: the most probable of them, by whisper's own language probabilities.
+            if (decodeLanguage is "" or "auto" && options.PreferredLanguages.Count > 0)
+            {
+                var probs = await Task.Run(() => LanguageProbabilities(ctx, samples, options.EffectiveThreadCount), cancellationToken);
+                decodeLanguage = options.PreferredLanguages.Where(probs.ContainsKey).MaxBy(code => probs[code]) ?? decodeLanguage;
+            }
+            p.Language = Utf8(decodeLanguage, strings);
             if (!string.IsNullOrEmpty(options.InitialPrompt)) p.InitialPrompt = Utf8(options.InitialPrompt, strings);
             // Both delegates stay referenced until whisper_full returns.
             WhisperProgressCallback onProgress = (_, _, percent, _) => progress?.Report(percent);
             WhisperAbortCallback onAbort = _ => cancellationToken.IsCancellationRequested;
             p.ProgressCallback = Marshal.GetFunctionPointerForDelegate(onProgress);
             p.AbortCallback = Marshal.GetFunctionPointerForDelegate(onAbort);
-            var ctx = _ctx;
             int rc = await Task.Run(() => whisper_full(ctx, p, samples, samples.Length));
             GC.KeepAlive(onProgress);
             GC.KeepAlive(onAbort);
@@ -118,19 +157,23 @@ public sealed class WhisperEngine : ITranscriptionEngine
         await _semaphore.WaitAsync(cancellationToken);
         try
         {
-            var result = new Dictionary<string, float>();
-            if (_ctx == 0) return result;
+            if (_ctx == 0) return new Dictionary<string, float>();
             var ctx = _ctx;
-            var probs = new float[whisper_lang_max_id() + 1];
-            int threads = TranscriptionOptions.BackgroundThreadCount;
-            bool ok = await Task.Run(() => whisper_pcm_to_mel(ctx, samples, samples.Length, threads) == 0
-                && whisper_lang_auto_detect(ctx, 0, threads, probs) >= 0, cancellationToken);
-            if (!ok) return result;
-            for (int id = 0; id < probs.Length; id++)
-                if (Marshal.PtrToStringUTF8(whisper_lang_str(id)) is { } code) result[code] = probs[id];
-            return result;
+            return await Task.Run(() => LanguageProbabilities(ctx, samples, TranscriptionOptions.BackgroundThreadCount), cancellationToken);
         }
         finally { _semaphore.Release(); }
+    }
+
+    /// <summary>Language probabilities on the first 30 s; empty when whisper could not work them out. Call under the semaphore.</summary>
+    private static Dictionary<string, float> LanguageProbabilities(nint ctx, float[] samples, int threads)
+    {
+        var result = new Dictionary<string, float>();
+        var probs = new float[whisper_lang_max_id() + 1];
+        if (whisper_pcm_to_mel(ctx, samples, samples.Length, threads) != 0 || whisper_lang_auto_detect(ctx, 0, threads, probs) < 0)
+            return result;
+        for (int id = 0; id < probs.Length; id++)
+            if (Marshal.PtrToStringUTF8(whisper_lang_str(id)) is { } code) result[code] = probs[id];
+        return result;
     }
 
     public void UnloadModel()
