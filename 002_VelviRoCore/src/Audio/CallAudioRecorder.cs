@@ -11,6 +11,6 @@ public static class CallAudioRecorder
     public static void WriteWav(string path, float[] samples)
     {
         using var writer = new WaveFileWriter(path, new WaveFormat(SampleRate, 16, 1));
-        writer.WriteSamples(Array.ConvertAll(samples, s => Math.Clamp(s, -1f, 1f)), 0, samples.Length);
+        foreach (var sample in samples) writer.WriteSample(Math.Clamp(sample, -1f, 1f));
     }
 }

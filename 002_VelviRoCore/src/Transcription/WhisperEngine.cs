@@ -11,8 +11,11 @@ public sealed class WhisperEngine : ITranscriptionEngine
 {
     private const string Lib = "whisper";
 
+    /// <summary>Loaded once: the resolver is asked again for each native method's first call.</summary>
+    private static readonly Lazy<nint> Bundled = new(LoadBundled);
+
     static WhisperEngine() =>
-        NativeLibrary.SetDllImportResolver(typeof(WhisperEngine).Assembly, (name, _, _) => name == Lib ? LoadBundled() : 0);
+        NativeLibrary.SetDllImportResolver(typeof(WhisperEngine).Assembly, (name, _, _) => name == Lib ? Bundled.Value : 0);
 
     /// <summary>
     /// Loads the ggml libraries before whisper itself: the Linux builds ask for them by a soname
