@@ -189,8 +189,9 @@ public sealed class CallAutoDetect : IDisposable
         try { cts.Cancel(); } catch { /* ignore */ }
         // The loop normally returns after its cancelled delay breaks it out, so this await ends
         // quietly; a cancellation exception is swallowed as the expected end, while other
-        // exceptions reach the caller.
-        try { if (task != null) await task; } catch (OperationCanceledException) { /* expected */ }
+        // exceptions reach the caller. The rest runs on any thread, so Dispose blocking a thread
+        // with a synchronization context does not wait on itself.
+        try { if (task != null) await task.ConfigureAwait(false); } catch (OperationCanceledException) { /* expected */ }
         // If Start ran during the await it installed a new source and task; comparing references
         // keeps those intact instead of nulling the fresh loop's handles.
         if (ReferenceEquals(_cts, cts)) _cts = null;
@@ -279,13 +280,15 @@ public sealed class CallAutoDetect : IDisposable
                     if (_candidateSince != null && !string.Equals(_candidateName, active, StringComparison.OrdinalIgnoreCase))
                         { Report($"candidate changed '{_candidateName}' -> '{active}' - restarting debounce"); _candidateSince = null; }
 
-                    if (_candidateSince == null)
+                    // Read once: DeclineCurrentCall or ForgetCurrentCall may clear the field meanwhile.
+                    DateTime? since = _candidateSince;
+                    if (since == null)
                     {
                         _candidateSince = DateTime.UtcNow;
                         _candidateName = active;
                         Report($"candidate '{active}' (pid {_candidatePid}) - starting {Sensitivity.StartDebounceSeconds():0.0}s debounce");
                     }
-                    else if ((DateTime.UtcNow - _candidateSince.Value).TotalSeconds >= Sensitivity.StartDebounceSeconds())
+                    else if ((DateTime.UtcNow - since.Value).TotalSeconds >= Sensitivity.StartDebounceSeconds())
                     {
                         // Example with the default 2000 ms poll and Balanced 1.5 s: the first
                         // sighting sets the start time and the next tick sees about 2 s elapsed

@@ -101,6 +101,11 @@ public sealed class ScreenRecorder : IDisposable
     /// outcome only once between them.
     /// </summary>
     private readonly object _saveLock = new();
+    /// <summary>
+    /// Held by OnFrameArrived for the whole frame and by Dispose while it releases the device
+    /// objects, so they are never released under a frame that is using them.
+    /// </summary>
+    private readonly object _frameLock = new();
 
     private ID3D11Device? _device;
     private ID3D11DeviceContext? _context;
@@ -397,8 +402,9 @@ public sealed class ScreenRecorder : IDisposable
         _videoBitrate = ComputeVideoBitrate(_width, _height, _targetFps, _videoBitrate);
         _pace = new VideoEncoderPace(_targetFps);
         // Throws when no container and codec pair is accepted, so a recorder that was constructed
-        // always has a writer.
-        CreateCaptureWriter();
+        // always has a writer; the device objects made above are released before the throw.
+        try { CreateCaptureWriter(); }
+        catch { Dispose(); throw; }
     }
 
     /// <summary>
@@ -685,6 +691,7 @@ public sealed class ScreenRecorder : IDisposable
     /// </summary>
     private void OnFrameArrived(Direct3D11CaptureFramePool sender, object args)
     {
+        lock (_frameLock)
         try
         {
             // The frame is disposed when the handler ends, which returns its buffer to the
@@ -1613,11 +1620,15 @@ public sealed class ScreenRecorder : IDisposable
     public void Dispose()
     {
         // Closing and buffer release run on every call, but the device objects are released only
-        // once, in order: staging texture, context, device, then the WinRT wrapper.
+        // once, in order: staging texture, context, device, then the WinRT wrapper. A frame being
+        // handled is waited for; one that arrives later finds the capture finished.
         CloseCapture();
         ReleaseBuffers();
-        if (_disposed) return; _disposed = true;
-        _staging?.Dispose(); _context?.Dispose(); _device?.Dispose(); _winrtDevice?.Dispose();
+        lock (_frameLock)
+        {
+            if (_disposed) return; _disposed = true;
+            _staging?.Dispose(); _context?.Dispose(); _device?.Dispose(); _winrtDevice?.Dispose();
+        }
     }
 
     public static IReadOnlyList<MonitorInfo> Monitors()

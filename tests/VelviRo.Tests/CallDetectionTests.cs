@@ -58,4 +58,30 @@ public class CallDetectionTests
         Assert.Equal(CallWindowReason.HelperApp, pick.Reason);
         Assert.Equal(CallHelperLink.Parent, pick.Link);
     }
+
+    [Fact]
+    public void DisposeOnAThreadWithASynchronizationContextEndsThePollInProgress()
+    {
+        using var polling = new ManualResetEventSlim();
+        var detector = new CallAutoDetect(pollIntervalMs: 1)
+        {
+            IsSuppressedRuntime = () => { polling.Set(); Thread.Sleep(200); return true; },
+        };
+        var owner = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new BlockedContext());
+            detector.Start();
+            polling.Wait();
+            detector.Dispose();
+        }) { IsBackground = true };
+        owner.Start();
+
+        Assert.True(owner.Join(TimeSpan.FromSeconds(10)));
+    }
+
+    /// <summary>A UI thread's context while that thread is blocked: posted work never runs.</summary>
+    private sealed class BlockedContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) { }
+    }
 }
