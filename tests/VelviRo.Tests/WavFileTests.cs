@@ -29,4 +29,18 @@ public class WavFileTests
         Assert.Equal(2, DictationRetryStore.DecodeWav(stereo)?.Length);
         Assert.Null(DictationRetryStore.DecodeWav(floatTagged));
     }
+
+    [Fact]
+    public async Task SixChannelAudioIsMixedDownWithItsCentreChannel()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("velviro-wav").FullName, "film.wav");
+        using (var writer = new WaveFileWriter(path, WaveFormat.CreateIeeeFloatWaveFormat(16000, 6)))
+            for (var i = 0; i < 16000; i++)
+                writer.WriteSamples([0, 0, 0.6f * MathF.Sin(i * 0.1f), 0, 0, 0], 0, 6);
+
+        var mono = await AudioFileProcessor.ExtractAudioAsync(path);
+
+        Assert.Equal(16000, mono.Length);
+        Assert.Equal(0.1f, mono.Max(), 2);
+    }
 }

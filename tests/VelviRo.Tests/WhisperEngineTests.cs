@@ -1,5 +1,6 @@
 using System.Text;
 using VelviRo.Core.Audio;
+using VelviRo.Core.Models;
 using VelviRo.Core.Transcription;
 using Xunit;
 
@@ -105,5 +106,28 @@ public class WhisperEngineTests
             new TranscriptionOptions { PreferredLanguages = [ranked[2], ranked[1]], TemperatureIncrement = 0 });
 
         Assert.Equal(ranked[1], result.Language);
+    }
+
+    [Fact]
+    public async Task StreamedWindowsAreStitchedOnTheSessionsTimeline()
+    {
+        using var engine = new WhisperEngine();
+        await engine.LoadModelAsync(TinyModel(Directory.CreateTempSubdirectory("velviro-whisper").FullName));
+        // A tone whose period divides the 5 s stride, so the second window hears what the first did.
+        var tone = Enumerable.Range(0, 35 * 16000).Select(i => 0.3f * MathF.Sin(i * MathF.PI / 80)).ToArray();
+        var stitched = new List<IReadOnlyList<TokenAligner.Token>>();
+        var twoWindows = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var streaming = new StreamingTranscriber(engine, new TranscriptionOptions { Language = "en", TemperatureIncrement = 0 });
+        streaming.WindowProduced += (_, _) =>
+        {
+            stitched.Add(streaming.StitchedTokens);
+            if (stitched.Count == 2) twoWindows.TrySetResult();
+        };
+
+        streaming.Append(tone);
+        streaming.Start();
+        await twoWindows.Task.WaitAsync(TimeSpan.FromMinutes(2));
+
+        Assert.Equal(stitched[0][^1].StartTime + 5, stitched[1][^1].StartTime, 3);
     }
 }

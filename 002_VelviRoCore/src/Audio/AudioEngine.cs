@@ -61,6 +61,10 @@ public sealed class AudioEngine : IDisposable
         {
             _capture = new WasapiCapture();
             _captureFormat = _capture.WaveFormat;
+            // The shared-mode mix format usually arrives as WAVE_FORMAT_EXTENSIBLE; its float or
+            // PCM subformat is read as the plain format with the same bytes, which the decode path
+            // and the level meter below know.
+            if (_captureFormat is WaveFormatExtensible extensible) _captureFormat = extensible.ToStandardWaveFormat();
 
             // A zero rate or channel count would make the 5-second buffer length zero and break
             // the channel and resampling choices.
@@ -88,7 +92,13 @@ public sealed class AudioEngine : IDisposable
             // Set only after StartRecording succeeds, so a failed start leaves IsRecording false.
             _isRecording = true;
         }
-        catch (Exception ex) when (ex is not AudioEngineException)
+        catch (AudioEngineException)
+        {
+            // The engine's own refusals (format, encoding, bit depth) release the device too.
+            CleanupCapture();
+            throw;
+        }
+        catch (Exception ex)
         {
             CleanupCapture();
             throw new AudioEngineException($"Failed to start recording: {ex.Message}", ex);
@@ -200,8 +210,8 @@ public sealed class AudioEngine : IDisposable
         else if (captureFormat.Channels > 2)
         {
             // StereoToMonoSampleProvider only accepts stereo input, so
-            // multiplex multichannel capture down to mono instead.
-            provider = new MultiplexingSampleProvider([provider], TargetChannels);
+            // multichannel capture is averaged down to mono instead.
+            provider = new ChannelAverageSampleProvider(provider);
         }
 
         // At a native 16 kHz the resampler is skipped, so the provider output is passed through

@@ -271,8 +271,18 @@ public static class AudioFileProcessor
             using var process = System.Diagnostics.Process.Start(startInfo) ?? throw new AudioFileException("could not start ffmpeg");
             // stderr is drained before waiting for exit so a full pipe cannot block ffmpeg; stdout
             // is redirected but never read.
-            var stderr = await process.StandardError.ReadToEndAsync(cancellationToken);
-            await process.WaitForExitAsync(cancellationToken);
+            string stderr;
+            try
+            {
+                stderr = await process.StandardError.ReadToEndAsync(cancellationToken);
+                await process.WaitForExitAsync(cancellationToken);
+            }
+            catch (OperationCanceledException)
+            {
+                // A cancelled import ends ffmpeg too, before the finally deletes its temp file.
+                try { process.Kill(entireProcessTree: true); process.WaitForExit(); } catch { }
+                throw;
+            }
             if (process.ExitCode != 0)
             {
                 // Only the last stderr line is kept, as it usually holds the actual error, keeping
@@ -287,11 +297,11 @@ public static class AudioFileProcessor
                 throw new AudioFileException("produced no audio (is there an audio track?)");
             }
 
-            // The ffmpeg pass counts as the first half; ReadWithWaveFileReader then reports its
-            // own fractions from 0 again.
+            // The ffmpeg pass counts as the first half; reading its WAV reports nothing, so the bar
+            // goes from one half straight to the end rather than back to 0.
             progress?.Report(0.5);
 
-            var result = ReadWithWaveFileReader(temp, progress, cancellationToken);
+            var result = ReadWithWaveFileReader(temp, null, cancellationToken);
             progress?.Report(1);
             return result;
         }
@@ -366,6 +376,8 @@ public static class AudioFileProcessor
         Trace2($"AudioFileProcessor: Source format -- {format.SampleRate}Hz, {format.Channels}ch, {format.BitsPerSample}bit, {format.Encoding}");
 
         ISampleProvider sampleProvider;
+        // The 8-bit widening stream, disposed once the conversion is done.
+        WaveFormatConversionStream? widened = null;
         if (format.Encoding == WaveFormatEncoding.IeeeFloat)
         {
             sampleProvider = new WaveToSampleProvider(source);
@@ -377,7 +389,7 @@ public static class AudioFileProcessor
                 case 8:
                     // 8-bit PCM has no direct sample provider here, so it is widened to 16-bit at
                     // the same rate and channel count first.
-                    sampleProvider = new Pcm16BitToSampleProvider(new WaveFormatConversionStream(
+                    sampleProvider = new Pcm16BitToSampleProvider(widened = new WaveFormatConversionStream(
                         new WaveFormat(format.SampleRate, 16, format.Channels), source));
                     break;
                 case 16:
@@ -406,7 +418,8 @@ public static class AudioFileProcessor
             }
         }
 
-        return ConvertSampleProviderToTargetFormat(sampleProvider, format, totalDuration, progress, cancellationToken);
+        using (widened)
+            return ConvertSampleProviderToTargetFormat(sampleProvider, format, totalDuration, progress, cancellationToken);
     }
 
     private static float[] ConvertSampleProviderToTargetFormat(
@@ -427,8 +440,9 @@ public static class AudioFileProcessor
         }
         else if (sourceFormat.Channels > 2)
         {
-            // StereoToMono only accepts stereo input; multiplex multichannel sources down to mono.
-            sampleProvider = new MultiplexingSampleProvider([sampleProvider], TargetChannels);
+            // StereoToMono only accepts stereo input; multichannel sources are averaged down to
+            // mono, so every channel, a 5.1 track's centre included, is heard.
+            sampleProvider = new ChannelAverageSampleProvider(sampleProvider);
         }
 
         if (sourceFormat.SampleRate != TargetSampleRate)

@@ -26,14 +26,13 @@ public static class CallSilenceProbe
     public const double MinActiveMsPerTick = 120.0;
 
     /// <summary>
-    /// Db returns this for any rms at or below 1e-4, which is itself -80 dB, so the output jumps
-    /// from -60 straight to about -80 and never reports values between them; zero, negative and NaN
-    /// rms also land here.
+    /// Db returns this for any rms at or below 1e-3, which is itself -60 dB, so the output never
+    /// falls below the floor; zero, negative and NaN rms also land here.
     /// </summary>
     public const float FloorDb = -60f;
 
     /// <summary>Converts linear RMS amplitude to decibels.</summary>
-    public static float Db(float rms) => !(rms > 1e-4f) ? FloorDb : 20f * MathF.Log10(rms);
+    public static float Db(float rms) => !(rms > 1e-3f) ? FloorDb : 20f * MathF.Log10(rms);
 
     /// <summary>
     /// True when both channels are simultaneously below the -50 dB RMS floor for the entire

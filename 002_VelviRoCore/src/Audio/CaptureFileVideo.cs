@@ -197,10 +197,10 @@ public sealed partial class CaptureFileVideo : IDisposable
     /// <summary>The sample's bytes exactly as stored: length-prefixed NAL units, its own layout.</summary>
     public byte[] ReadRaw(CaptureSample sample) => Read(sample.Offset, sample.Size);
 
-    /// <summary>The sample converted to Annex-B start-code framing.</summary>
+    /// <summary>The sample converted to Annex-B start-code framing, or null where <see cref="ToAnnexB"/> refuses it.</summary>
     /// <remarks>A sync sample carries the codec configuration's parameter sets ahead of its own NALs.</remarks>
-    public byte[] ReadAnnexB(CaptureSample sample) =>
-        ToAnnexB(ReadRaw(sample), NalLengthSize, sample.IsSync ? ParameterSets : null)!;
+    public byte[]? ReadAnnexB(CaptureSample sample) =>
+        ToAnnexB(ReadRaw(sample), NalLengthSize, sample.IsSync ? ParameterSets : null);
 
     /// <summary>
     /// The sample's Annex-B length without and with the parameter sets, or null where

@@ -31,11 +31,14 @@ public static class DictationSounds
         if (dir == null) return;
         var path = System.IO.Path.Combine(dir, fileName);
         if (!System.IO.File.Exists(path)) return;
-        // Fire-and-forget: the player and reader are disposed once playback has stopped.
+        // Fire-and-forget: the player and reader are disposed once playback has stopped, or
+        // straight away when playback cannot start.
+        NAudio.Wave.AudioFileReader? reader = null;
+        NAudio.Wave.WaveOutEvent? output = null;
         try
         {
-            var reader = new NAudio.Wave.AudioFileReader(path);
-            var output = new NAudio.Wave.WaveOutEvent();
+            reader = new NAudio.Wave.AudioFileReader(path);
+            output = new NAudio.Wave.WaveOutEvent();
             // The handler keeps output and reader alive until playback ends; without it both would
             // leak.
             output.PlaybackStopped += (_, _) =>
@@ -46,6 +49,10 @@ public static class DictationSounds
             output.Init(reader);
             output.Play();
         }
-        catch { /* swallow — sounds are non-critical */ }
+        catch
+        {
+            // Swallowed — sounds are non-critical.
+            try { output?.Dispose(); reader?.Dispose(); } catch { }
+        }
     }
 }

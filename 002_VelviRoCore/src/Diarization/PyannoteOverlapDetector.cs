@@ -211,7 +211,8 @@ public sealed class PyannoteOverlapDetector : IDisposable
     {
         // Interior windows own only their middle 5 s (2.5 s to 7.5 s), matching the 5 s stride.
         const double half = StrideSeconds / 2.0;
-        if (isFirstWindow)
+        // A first window that is also the last owns every frame, through the branch below.
+        if (isFirstWindow && !isLastWindow)
             return frameCenterSec <= windowStartSec + windowDurSec - half;
         if (isLastWindow)
             return frameCenterSec > ownedEnd || frameCenterSec >= windowStartSec + half;

@@ -757,12 +757,12 @@ public sealed class SpeakerClusterer
         // Largest height gap among the last maxK merges.
         var bestK = 2;
         var bestGap = 0f;
-        // Merge i leaves n − i − 1 clusters. Here k = n − i counts the clusters just before merge
-        // i. The gap compares merge i with the merge after it, and the final merge has no
-        // successor, so its gap is 0.
+        // Merge i leaves n − i − 1 clusters, and k counts them: a large gap between merge i and
+        // the merge after it means stopping after merge i. The final merge has no successor, so
+        // its gap is 0.
         for (var i = dendrogram.Count - 1; i >= Math.Max(0, dendrogram.Count - maxK); i--)
         {
-            var k = n - i;
+            var k = n - i - 1;
             if (k < 2)
             {
                 continue;

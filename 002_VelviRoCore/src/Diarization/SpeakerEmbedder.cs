@@ -57,7 +57,7 @@ public sealed class SpeakerEmbedder : IDisposable
     /// using DirectML when it is available.</summary>
     public SpeakerEmbedder(string modelPath)
     {
-        var options = new SessionOptions();
+        using var options = new SessionOptions();
         // Leaves one core free, with at least 1 and at most 16 threads; for example, 8 cores give
         // 7.
         options.IntraOpNumThreads = Math.Clamp(Environment.ProcessorCount - 1, 1, 16);

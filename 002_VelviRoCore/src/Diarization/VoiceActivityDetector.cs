@@ -74,7 +74,7 @@ public sealed class VoiceActivityDetector : IDisposable
 
     public VoiceActivityDetector(string modelPath)
     {
-        var sessionOptions = new SessionOptions();
+        using var sessionOptions = new SessionOptions();
 
         // Prefer DirectML (GPU) when available, fallback to CPU
         try
@@ -117,8 +117,9 @@ public sealed class VoiceActivityDetector : IDisposable
 
         var probabilities = new List<(double time, float prob)>();
 
-        // Chunk processing for memory efficiency on long files
-        var batchSize = _sampleRate * 30; // Process 30s at a time
+        // Chunk processing for memory efficiency on long files: about 30 s at a time, cut to a
+        // whole number of windows so no audio falls between batches.
+        var batchSize = _sampleRate * 30 / _windowSize * _windowSize;
 
         for (int batchStart = 0; batchStart < totalSamples; batchStart += batchSize)
         {
@@ -129,8 +130,8 @@ public sealed class VoiceActivityDetector : IDisposable
             var batchEnd = Math.Min(batchStart + batchSize, totalSamples);
             var batchLen = batchEnd - batchStart;
 
-            // Windows never cross a batch boundary, so any remainder shorter than 512 samples at a
-            // batch end is never scored.
+            // Windows never cross a batch boundary; only a remainder shorter than 512 samples at
+            // the end of the audio is never scored.
             for (int offset = 0; offset + _windowSize <= batchLen; offset += _windowSize)
             {
                 var chunk = new float[_windowSize];

@@ -45,7 +45,8 @@ public sealed class AltGrSiblingPolicy
     /// </summary>
     public bool StealsAltGrCharacter(int virtualKey, int modifiers)
     {
-        // 8: the AltGr bit; 4: the Shift bit.
+        // The bits are HotkeyChord's. 8: the Win bit, under which AltGr types nothing, so no
+        // layout is asked; 4: the Shift bit.
         if ((modifiers & 8) != 0)
         {
             return false;

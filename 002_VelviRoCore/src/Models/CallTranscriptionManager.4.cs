@@ -20,7 +20,7 @@ public sealed partial class CallTranscriptionManager : ObservableObject
         bool MarkedNow = false)
     {
         /// <summary>Did the speaker end up marked as the local user (saved)?</summary>
-        public bool SavedRecording => Outcome is RecognisedLocalUserOutcome.Confirmed;
+        public bool SavedRecording => Outcome is RecognisedLocalUserOutcome.Confirmed or RecognisedLocalUserOutcome.AlreadyConfirmed;
 
         /// <summary>
         /// Builds a one-line, human-readable account of this result, with no side effects.

@@ -236,8 +236,9 @@ public sealed partial class DiarizationModelManager : ObservableObject
     /// </summary>
     public async Task DownloadEmbedderModelAsync(IProgress<double>? progress = null, CancellationToken ct = default)
     {
-        // This guard reads the cached flag, which may belong to a previously selected variant
-        // until state is refreshed.
+        // The flags are re-read first, so the guard checks the selected variant's file rather
+        // than a flag left from a previously selected one.
+        RefreshState();
         if (IsEmbedderModelAvailable) return;
 
         _logger.LogInformation(
@@ -249,6 +250,7 @@ public sealed partial class DiarizationModelManager : ObservableObject
 
     public async Task DownloadModelsIfNeededAsync(CancellationToken ct = default)
     {
+        RefreshState();
         if (AllModelsReady) return;
         // This blocks only overlapping calls to this method. The single-model download methods do
         // not set IsDownloading.

@@ -255,9 +255,14 @@ public sealed partial class ModelManager : ObservableObject
         // Only the file name is kept, so importing replaces any existing file of the same name,
         // including a built-in model's .bin.
         var destPath = Path.Combine(_modelsDirectory, fileName);
-        if (File.Exists(destPath))
-            File.Delete(destPath);
-        File.Copy(sourcePath, destPath);
+        // A file that already lives in the models directory is its own destination: it is kept,
+        // not deleted before a copy onto itself.
+        if (!string.Equals(Path.GetFullPath(sourcePath), Path.GetFullPath(destPath), StringComparison.OrdinalIgnoreCase))
+        {
+            if (File.Exists(destPath))
+                File.Delete(destPath);
+            File.Copy(sourcePath, destPath);
+        }
         RefreshModels();
     }
 

@@ -187,13 +187,15 @@ namespace VelviRo.Core.Models
             {
                 using var doc = JsonDocument.Parse(json);
                 if (doc.RootElement.ValueKind != JsonValueKind.Array) return loaded;
-                // Raw elements are paired with loaded entries by position, so this relies on the
-                // loaded list matching the file's order one to one; extra raw elements are
-                // ignored.
+                // Raw elements are paired with loaded entries by position. An element the loader
+                // dropped as unreadable is skipped the same way here, so a partial load still
+                // pairs each entry with its own element; extra raw elements are ignored.
                 var i = 0;
                 foreach (var el in doc.RootElement.EnumerateArray())
                 {
                     if (i >= loaded.Count) break;
+                    try { if (el.Deserialize<AppSpecificSettings>() is null) continue; }
+                    catch (Exception e) when (e is JsonException or NotSupportedException) { continue; }
                     var s = loaded[i++];
                     // A value already present under the new name wins over the legacy one, so
                     // migration is idempotent across restarts.

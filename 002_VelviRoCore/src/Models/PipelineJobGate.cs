@@ -60,8 +60,12 @@ public sealed class PipelineJobGate
             JobQueued?.Invoke(job.FileName);
         }
 
-        // Either the caller's token or DropQueued (through _queueAbort) ends the wait.
-        using var wait = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(ct, _queueAbort.Token);
+        // Either the caller's token or DropQueued (through _queueAbort) ends the wait. A source
+        // that DropQueued has already cancelled and disposed counts as a dropped wait, so the
+        // finally below still takes the job off the list.
+        CancellationToken abort;
+        try { abort = _queueAbort.Token; } catch (ObjectDisposedException) { abort = new CancellationToken(canceled: true); }
+        using var wait = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(ct, abort);
         try
         {
             await _gate.WaitAsync(wait.Token).ConfigureAwait(false);

@@ -27,11 +27,12 @@ public sealed class StreamingTranscriber : IDisposable {
     private readonly WhisperEngine _engine;
     private readonly TranscriptionOptions _options;
     /// <summary>
-    /// The buffer only grows; samples are never trimmed, so memory rises with session length.
+    /// Starts at the next window's first sample: each cut drops the stride that no later window
+    /// reads, so memory stays about one window.
     /// </summary>
     private readonly List<float> _buffer = new();
     private readonly object _bufferLock = new();
-    private readonly ConcurrentQueue<TokenAligner.Token> _stitched = new();
+    private volatile ConcurrentQueue<TokenAligner.Token> _stitched = new();
     private List<TokenAligner.Token> _prevWindowTokens = new();
     private int _windowsDispatched;
     private CancellationTokenSource? _runnerCts;
@@ -77,7 +78,9 @@ public sealed class StreamingTranscriber : IDisposable {
     public async Task StopAsync() {
         if (_runnerCts is not { } cts) return;
         try { cts.Cancel(); } catch { }
-        try { if (_runnerTask is not null) await _runnerTask; }
+        // Resumes on any thread, so Dispose blocking a thread with a synchronization context
+        // does not wait on itself.
+        try { if (_runnerTask is not null) await _runnerTask.ConfigureAwait(false); }
         catch (OperationCanceledException) { }
         _runnerCts = null;
         _runnerTask = null;
@@ -96,15 +99,17 @@ public sealed class StreamingTranscriber : IDisposable {
             // Try to dispatch a new window if we have enough unprocessed
             // buffer since the last cut.
             float[]? window = null;
+            int nextCut;
             lock (_bufferLock) {
-                // Window k starts at k × 80000 samples, e.g. the third window (k=2) covers samples
-                // 160000 to 639999.
-                int nextCut = _windowsDispatched * StrideSamples;
+                // Window k starts at k × 80000 samples of the session, e.g. the third window (k=2)
+                // covers samples 160000 to 639999; the buffer begins at that start.
+                nextCut = _windowsDispatched * StrideSamples;
                 // A window is cut only once the full 30 s past its start exists, so the first
                 // output needs 30 s of audio and each later one 5 more.
-                if (_buffer.Count - nextCut >= WindowSamples) {
+                if (_buffer.Count >= WindowSamples) {
                     window = new float[WindowSamples];
-                    _buffer.CopyTo(nextCut, window, 0, WindowSamples);
+                    _buffer.CopyTo(0, window, 0, WindowSamples);
+                    _buffer.RemoveRange(0, StrideSamples);
                     _windowsDispatched++;
                 }
             }
@@ -117,16 +122,18 @@ public sealed class StreamingTranscriber : IDisposable {
 
             try {
                 var result = await _engine.TranscribeAsync(window, _options, ct);
+                // Segment times are within the window; the window's start puts them on the
+                // session's timeline, where the earlier tokens are.
+                double windowStart = nextCut / 16000.0;
                 var tokens = result.Segments
-                    .Select(s => new TokenAligner.Token(s.Text, s.StartTime.TotalSeconds,
-                                                       s.EndTime.TotalSeconds, 1f))
+                    .Select(s => new TokenAligner.Token(s.Text, windowStart + s.StartTime.TotalSeconds,
+                                                       windowStart + s.EndTime.TotalSeconds, 1f))
                     .ToList();
 
                 var align = TokenAligner.Align(_prevWindowTokens, tokens, 0.5);
-                // The queue is cleared and refilled rather than swapped, so a reader between these
-                // lines can see a partial list.
-                while (_stitched.TryDequeue(out _)) { }
-                foreach (var t in align.MergedTokens) _stitched.Enqueue(t);
+                // A filled queue is swapped in whole, so a reader sees the previous list or the
+                // new one, never a partial one.
+                _stitched = new ConcurrentQueue<TokenAligner.Token>(align.MergedTokens);
                 // The merged result, not just the new window, becomes the base for the next
                 // alignment.
                 _prevWindowTokens = align.MergedTokens.ToList();

@@ -28,10 +28,10 @@ public sealed class MMSEngine : ITranscriptionEngine
         try
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var modelDir = modelPath;
-            // modelPath may also name the .onnx file itself; vocab.json is still looked up under
-            // that same path.
-            string onnxFilePath = FindOnnxModelFile(modelDir);
+            // modelPath may also name the .onnx file itself; vocab.json is then looked up in the
+            // file's folder.
+            var modelDir = File.Exists(modelPath) ? Path.GetDirectoryName(Path.GetFullPath(modelPath))! : modelPath;
+            string onnxFilePath = FindOnnxModelFile(modelPath);
             var vocabPath = Path.Combine(modelDir, "vocab.json");
 
             if (!File.Exists(onnxFilePath))
@@ -54,10 +54,11 @@ public sealed class MMSEngine : ITranscriptionEngine
 
             progress?.Report(0.4);
 
-            var sessionOptions = CreateSessionOptions();
-            // The previous session is disposed before the new one is built, so a failed build
-            // leaves _session pointing at a disposed session.
+            using var sessionOptions = CreateSessionOptions();
+            // The previous session is disposed and dropped before the new one is built, so a
+            // failed build leaves no model loaded.
             _session?.Dispose();
+            _session = null;
             _session = await Task.Run(
                 () => new InferenceSession(onnxFilePath, sessionOptions), cancellationToken);
 

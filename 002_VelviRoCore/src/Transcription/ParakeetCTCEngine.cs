@@ -35,11 +35,10 @@ public sealed class ParakeetCTCEngine : ITranscriptionEngine
         {
             cancellationToken.ThrowIfCancellationRequested();
             // The path may name a directory or a single .onnx file; in the second case tokens.txt
-            // is looked up beside it via the same string, so a direct file path only works if that
-            // combined path exists.
-            var modelDir = modelPath;
+            // is looked up in the file's folder.
+            var modelDir = File.Exists(modelPath) ? Path.GetDirectoryName(Path.GetFullPath(modelPath))! : modelPath;
 
-            var onnxFile = FindOnnxModelFile(modelDir);
+            var onnxFile = FindOnnxModelFile(modelPath);
             var tokensPath = Path.Combine(modelDir, "tokens.txt");
 
             if (!File.Exists(onnxFile))
@@ -65,10 +64,11 @@ public sealed class ParakeetCTCEngine : ITranscriptionEngine
             _blankTokenId = _vocabulary.Length - 1;
             progress?.Report(0.3);
 
-            var sessionOptions = CreateSessionOptions();
-            // The old session is disposed before the new one is built, so if construction fails or
-            // is cancelled the engine is left with a disposed session still referenced.
+            using var sessionOptions = CreateSessionOptions();
+            // The old session is disposed and dropped before the new one is built, so if
+            // construction fails or is cancelled no model is loaded.
             _session?.Dispose();
+            _session = null;
             _session = await Task.Run(
                     () => new InferenceSession(onnxFile, sessionOptions),
                     cancellationToken);
@@ -220,7 +220,7 @@ public sealed class ParakeetCTCEngine : ITranscriptionEngine
     private static string[] LoadVocabulary(string path)
     {
         var lines = File.ReadAllLines(path);
-        var maxId = 0;
+        var maxId = -1;
         var entries = new List<(string Token, int Id)>();
 
         foreach (var line in lines)
@@ -245,8 +245,8 @@ public sealed class ParakeetCTCEngine : ITranscriptionEngine
             }
 
             entries.Add((tokenText, id));
-            // maxId starts at 0, so an empty file still yields a one-slot array holding the empty
-            // string; the caller's empty check never sees length 0.
+            // maxId starts at -1, so a file without a valid line yields an empty array, which
+            // the caller's empty check refuses.
             maxId = Math.Max(maxId, id);
         }
 

@@ -60,22 +60,25 @@ public sealed class ParakeetTDTEngine : ITranscriptionEngine, IDisposable
 
             progress?.Report(0.10);
 
-            var encoderSessionOptions = CreateSessionOptions();
-            // Each old session is disposed just before its replacement is built, so a failure
-            // midway leaves the engine reporting IsModelLoaded false.
+            using var encoderSessionOptions = CreateSessionOptions();
+            // Each old session is disposed and dropped just before its replacement is built, so a
+            // failure midway leaves the engine reporting IsModelLoaded false.
             _encoderSession?.Dispose();
+            _encoderSession = null;
             _encoderSession = await Task.Run(() => new InferenceSession(encoderPath, encoderSessionOptions), cancellationToken).ConfigureAwait(false);
 
             progress?.Report(0.40);
 
-            var decoderSessionOptions = CreateSessionOptions();
+            using var decoderSessionOptions = CreateSessionOptions();
             _decoderSession?.Dispose();
+            _decoderSession = null;
             _decoderSession = await Task.Run(() => new InferenceSession(decoderPath, decoderSessionOptions), cancellationToken).ConfigureAwait(false);
 
             progress?.Report(0.70);
 
-            var joinerSessionOptions = CreateSessionOptions();
+            using var joinerSessionOptions = CreateSessionOptions();
             _joinerSession?.Dispose();
+            _joinerSession = null;
             _joinerSession = await Task.Run(() => new InferenceSession(joinerPath, joinerSessionOptions), cancellationToken).ConfigureAwait(false);
 
             progress?.Report(1.0);
@@ -228,7 +231,7 @@ public sealed class ParakeetTDTEngine : ITranscriptionEngine, IDisposable
     ///   while t < encoder_length:
     ///     logits = joiner(encoder[:, :, t], decoder_output)
     ///     token  = argmax(logits[:vocab])
-    ///     t     += max(1, argmax(logits[vocab:]))
+    ///     t     += argmax(logits[vocab:])   (at least 1 after a blank)
     ///
     /// Notes:
     ///   • The encoder output is read front to back, frame by frame.
@@ -303,14 +306,15 @@ public sealed class ParakeetTDTEngine : ITranscriptionEngine, IDisposable
                 continue;
             }
 
-            // Real token: record it, update LSTM state, then advance by the predicted duration.
+            // Real token: record it, update LSTM state, then advance by the predicted duration; a
+            // duration of 0 stays on this frame for its next token.
             emittedTokens.Add(tokenArgmax);
 
             (decoderOut, h0, c0) = await RunDecoderAsync(tokenArgmax, lstmH, lstmC, ct).ConfigureAwait(false);
             lstmH = h0;
             lstmC = c0;
 
-            t += Math.Max(1, bestDuration);
+            t += bestDuration;
         }
 
         var tokenStrings = new List<string>(emittedTokens.Count);
@@ -330,7 +334,8 @@ public sealed class ParakeetTDTEngine : ITranscriptionEngine, IDisposable
     private static string[] LoadVocabulary(string path)
     {
         var lines = File.ReadAllLines(path);
-        var maxId = 0;
+        // -1, so a file without a valid line yields an empty array, which the caller refuses.
+        var maxId = -1;
 
         var parsedLines = new List<(string Token, int Id)>();
         foreach (var line in lines)

@@ -20,7 +20,8 @@ public sealed class FileLoggerProvider : ILoggerProvider
         _minLevel = minLevel;
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            // The full path has a folder even for a bare file name, so rotation below still runs.
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
             // Rotation is checked only at construction, so one run can grow the file past the
             // limit; only one previous file is kept.
             if (File.Exists(path) && new FileInfo(path).Length > RotateBytes)

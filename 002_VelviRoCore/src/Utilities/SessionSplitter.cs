@@ -11,14 +11,15 @@ public static class SessionSplitter
 {
     /// <summary>
     /// Compute the set of silence-gap boundary times (in seconds) within the diarized
-    /// segment set. Returns break times — the end of the last segment before each silence
-    /// gap that reached the threshold. Empty when no silences do.
+    /// segment set. Returns break times — the latest end among the segments before each
+    /// silence gap that reached the threshold. Empty when no silences do.
     ///
     /// Algorithm:
     ///   sort segments by start time
     ///   for i in 0..&lt;(segments.count - 1):
-    ///     if segments[i+1].startTime - segments[i].endTime &gt;= thresholdSeconds:
-    ///       breaks.append(segments[i].endTime)
+    ///     end = max(end, segments[i].endTime)
+    ///     if segments[i+1].startTime - end &gt;= thresholdSeconds:
+    ///       breaks.append(end)
     /// </summary>
     /// <param name="segments">Unsorted segment set; sorted inside.</param>
     /// <param name="thresholdSeconds">Minimum silence duration to count as a session break.
@@ -49,16 +50,18 @@ public static class SessionSplitter
         // OrderBy is stable, so segments with the same start keep their input order.
         var sorted = segments.OrderBy(s => s.StartTime).ToList();
         var breaks = new List<double>();
+        // The latest end so far: a long segment still covers any shorter one that starts
+        // inside it, so silence begins only once every earlier segment has ended.
+        double end = double.NegativeInfinity;
         for (int i = 0; i < sorted.Count - 1; i++)
         {
+            end = Math.Max(end, sorted[i].EndTime);
             // Overlapping segments give a negative gap and never break, since the threshold is
             // positive.
-            double gap = sorted[i + 1].StartTime - sorted[i].EndTime;
+            double gap = sorted[i + 1].StartTime - end;
             if (gap >= thresholdSeconds)
             {
-                // Breaks come out in sorted order, but with overlaps an earlier-starting segment
-                // can end later, so the values need not ascend.
-                breaks.Add(sorted[i].EndTime);
+                breaks.Add(end);
             }
         }
         return breaks;
@@ -96,11 +99,13 @@ public static class SessionSplitter
         var sessions = new List<IReadOnlyList<DiarizedSegment>>();
         var current = new List<DiarizedSegment> { sorted[0] };
 
-        // Each gap is measured from the previous segment's end, so e.g. ends 10 s and next start
+        // Each gap is measured from the latest end so far, so e.g. ends 10 s and next start
         // 40 s with a threshold of 30 s opens a new session.
+        double end = sorted[0].EndTime;
         for (int i = 1; i < sorted.Count; i++)
         {
-            double gap = sorted[i].StartTime - sorted[i - 1].EndTime;
+            double gap = sorted[i].StartTime - end;
+            end = Math.Max(end, sorted[i].EndTime);
             if (gap >= thresholdSeconds)
             {
                 sessions.Add(current);
