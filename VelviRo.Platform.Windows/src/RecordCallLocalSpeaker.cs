@@ -132,12 +132,12 @@ public static class RecordCallLocalSpeaker
         {
             // Built up front because every branch that has a Local speaker appends the same id
             // list.
-            string others = "[" + string.Join(", ", this.OtherMicSide.Select(t => t.SpeakerId)) + "]";
+            string others = "[" + string.Join(", ", OtherMicSide.Select(t => t.SpeakerId)) + "]";
             if (Local is not { } local)
             {
                 return string.Create(
                     CultureInfo.InvariantCulture,
-                    $"no automatic \"Me\" - no speaker has at least {60d:0} % of its tagged seconds on the mic");
+                    $"no automatic \"Me\" - no speaker has at least {LocalSpeakerRule.MicShare * 100:0} % of its tagged seconds on the mic");
             }
 
             string evidence = string.Create(

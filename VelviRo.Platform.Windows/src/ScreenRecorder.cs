@@ -69,7 +69,7 @@ public sealed class ScreenRecorder : IDisposable
     /// <summary>
     /// Set together with _pendingAudio under _saveLock, so SaveFinal reads a matching pair.
     /// </summary>
-    private VelviRo.Core.Audio.AudioPlacement _pendingPlacement;
+    private AudioPlacement _pendingPlacement;
     /// <summary>
     /// Set under _saveLock by Discard. Once true, Finish skips the save and ReleaseBuffers drops
     /// the pending audio.
@@ -590,14 +590,14 @@ public sealed class ScreenRecorder : IDisposable
     {
         // The stream is added with the AAC type, which is what the file stores. Its average bytes
         // per second comes from the bitrate: 96,000 bits gives 12,000 bytes.
-        MFCreateMediaType(out var inType);
-        inType.SetGUID(MF_MT_MAJOR_TYPE, MFMediaType_Audio);
-        inType.SetGUID(MF_MT_SUBTYPE, MFAudioFormat_AAC);
-        inType.SetUINT32(MF_MT_AUDIO_SAMPLES_PER_SECOND, AudioSampleRate);
-        inType.SetUINT32(MF_MT_AUDIO_BITS_PER_SAMPLE, 16);
-        inType.SetUINT32(MF_MT_AUDIO_NUM_CHANNELS, 1);
-        inType.SetUINT32(MF_MT_AUDIO_AVG_BYTES_PER_SECOND, audioBitrate / 8);
-        writer.AddStream(inType, out int stream);
+        MFCreateMediaType(out var aacType);
+        aacType.SetGUID(MF_MT_MAJOR_TYPE, MFMediaType_Audio);
+        aacType.SetGUID(MF_MT_SUBTYPE, MFAudioFormat_AAC);
+        aacType.SetUINT32(MF_MT_AUDIO_SAMPLES_PER_SECOND, AudioSampleRate);
+        aacType.SetUINT32(MF_MT_AUDIO_BITS_PER_SAMPLE, 16);
+        aacType.SetUINT32(MF_MT_AUDIO_NUM_CHANNELS, 1);
+        aacType.SetUINT32(MF_MT_AUDIO_AVG_BYTES_PER_SECOND, audioBitrate / 8);
+        writer.AddStream(aacType, out int stream);
 
         // The writer is then fed PCM and encodes it. 48,000 samples of 2 bytes make the 96,000
         // bytes per second, and a block of one 16-bit mono sample is 2 bytes.
@@ -669,10 +669,10 @@ public sealed class ScreenRecorder : IDisposable
                 // KeepAliveAt returns the time for the repeat, from the last written time and a 1
                 // s step of 10,000,000 ticks, or null when none is due. The base is the first
                 // frame's time on the pause clock.
-                long? at = _pause.KeepAliveAt(_lastVideoTimestamp, 10_000_000L, PauseClockNow(), _baseTimeTicks - _frameClockOffset);
+                long? at = _pause.KeepAliveAt(_lastVideoTimestamp, TimeSpan.TicksPerSecond, PauseClockNow(), _baseTimeTicks - _frameClockOffset);
                 if (at is not { } stamp) return;
                 // One frame's length; at 30 fps that is 333,333 ticks, about 33 ms.
-                long duration = 10_000_000L / _targetFps;
+                long duration = TimeSpan.TicksPerSecond / _targetFps;
                 if (!_frameMemory.TryBeginLast(out nint data, out int count)) return;
                 bool written;
                 // WriteBufferSample refuses a time that is not ahead of the last one written,
@@ -822,7 +822,7 @@ public sealed class ScreenRecorder : IDisposable
                 }
                 finally { _context.Unmap(_staging!, 0); }
 
-                long duration = 10_000_000L / _targetFps;
+                long duration = TimeSpan.TicksPerSecond / _targetFps;
                 // The write's own cost is measured from this reading to the end of Pace.
                 long waitEnded = Stopwatch.GetTimestamp();
                 WriteBufferSample(_videoStream, buffer, bytes, pts, duration, out bool written);
@@ -1054,7 +1054,7 @@ public sealed class ScreenRecorder : IDisposable
         // WriteSample throws.
         MFCreateMemoryBuffer(count, out var buf);
         buf.Lock(out IntPtr p, out _, out _);
-        System.Buffer.MemoryCopy((void*)data, (void*)p, count, count);
+        Buffer.MemoryCopy((void*)data, (void*)p, count, count);
         buf.Unlock();
         buf.SetCurrentLength(count);
         MFCreateSample(out var sample);

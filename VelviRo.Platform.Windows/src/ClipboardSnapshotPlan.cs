@@ -106,7 +106,7 @@ public static class ClipboardSnapshotPlan
                 case >= CF_GDIOBJFIRST and <= CF_GDIOBJLAST:
                     plan.Add(new(format, name, Keep.Skip, "a GDI object"));
                     break;
-                // The guarded registered-format cases must stay ahead of the unguarded one at 242,
+                // The guarded registered-format cases must stay ahead of the unguarded one below,
                 // because the switch takes the first case that matches.
                 case >= FirstRegistered
                      when IsOleBookkeeping(name):
@@ -202,11 +202,11 @@ public static class ClipboardSnapshotPlan
     /// after, each group in plan order.</summary>
     public static IReadOnlyList<int> CaptureOrder(IReadOnlyList<Choice> plan)
     {
-        // Despite its name, rest collects the textual indices and images collects every other kept
-        // index; images is appended at the end. For example, [CF_DIB Global, CF_UNICODETEXT
-        // Global, CF_BITMAP Rebuilt, CF_HDROP Global] gives [1, 3, 0].
+        // textual collects the textual indices and rest every other kept index; rest is appended
+        // at the end. For example, [CF_DIB Global, CF_UNICODETEXT Global, CF_BITMAP Rebuilt,
+        // CF_HDROP Global] gives [1, 3, 0].
+        var textual = new List<int>();
         var rest = new List<int>();
-        var images = new List<int>();
         for (var i = 0; i < plan.Count; i++)
         {
             // Only entries whose data is read as it stands are captured; rebuilt and skipped ones
@@ -214,9 +214,9 @@ public static class ClipboardSnapshotPlan
             if (plan[i].How is not (Keep.Global or Keep.EnhancedMetafile)) continue;
             (plan[i].Format is CF_TEXT or CF_OEMTEXT
                 or CF_UNICODETEXT or CF_HDROP
-                or CF_LOCALE ? rest : images).Add(i);
+                or CF_LOCALE ? textual : rest).Add(i);
         }
-        rest.AddRange(images);
-        return rest;
+        textual.AddRange(rest);
+        return textual;
     }
 }

@@ -15,7 +15,7 @@ namespace VelviRo.Platform.Windows;
 /// The call already in progress, or null. Matched by name: the first session with that name continues the call.
 /// </param>
 /// <param name="declined">Names the user declined for this call; they are skipped.</param>
-/// <param name="isSuppressedByName">
+/// <param name="isSuppressed">
 /// The host's per-name veto: null or false means not suppressed. A throw leaves the candidate in play.
 /// </param>
 /// <param name="browserForegroundLooksLikeCall">
