@@ -69,7 +69,7 @@ public sealed class PasteWatch
     public Report? ReportAt(double nowMs)
     {
         // Ranked—the first read decides, whoever it was by.
-        if (FirstReadAtMs is { } readAt)
+        if (FirstReadAtMs is not null)
             return FirstReadWasTarget ? Report.ReadByTarget : Report.SentNotVerified;
         // A taking with no read before it settles the report at once, without waiting for the
         // no-read time.

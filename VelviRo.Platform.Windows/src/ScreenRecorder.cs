@@ -816,7 +816,7 @@ public sealed class ScreenRecorder : IDisposable
                             // Otherwise rows are copied one at a time, because RowPitch can exceed
                             // width*4 while the output rows are packed.
                             for (int y = 0; y < _height; y++)
-                                Buffer.MemoryCopy(src + (long)y * mapped.RowPitch, dst + (long)y * _width * 4, _width * 4, _width * 4);
+                                Buffer.MemoryCopy(src + y * mapped.RowPitch, dst + (long)y * _width * 4, _width * 4, _width * 4);
                         }
                     }
                 }
@@ -889,7 +889,7 @@ public sealed class ScreenRecorder : IDisposable
         if (_finished) return;
         if (size.Width == _recreateFailedFor.Width && size.Height == _recreateFailedFor.Height) return;
         SizeInt32 was = _poolSize;
-        FitRect fit = default;
+        FitRect fit;
         string layout;
         // Keeps the two BGRA buffers used at Start; only the size changes.
         try { pool.Recreate((IDirect3DDevice)_winrtDevice!, DirectXPixelFormat.B8G8R8A8UIntNormalized, 2, size); }
@@ -1203,7 +1203,7 @@ public sealed class ScreenRecorder : IDisposable
         var audio = _pendingAudio ?? [];
         var merged = new RemuxCounts();
         TimeSpan audioPlayed = TimeSpan.Zero;
-        string? problem = null;
+        string? problem;
         if (!File.Exists(_tempPath)) problem = "the capture's video file is missing";
         else if (FramesWritten + KeepAliveFramesWritten == 0) problem = "no video frame was captured";
         else if (File.Exists(_outputPath)) problem = Path.GetFileName(_outputPath) + " already exists";
