@@ -17,7 +17,7 @@ public static class CallSilenceProbe
     /// CAPTURED 2026-05-09 call 64fd33f5: 'system RMS 0.006-0.009' kept the bar alive across the silent tail.
     /// </summary>
     public const float ThresholdDb = -50f;   // rms 0.00316 = amplitude 0.0016,
-    // ~10x a NORMAL HEADPHONE monitor\u2019s floor (amplitude 0.003-0.011 = -51 to -41 dB),
+    // ~10x a NORMAL HEADPHONE monitor's floor (amplitude 0.003-0.011 = -51 to -41 dB),
     // so it never latched InCall / SystemActive on monitor noise - which it did when it
     // was 6.9e-5 = amplitude 0.0083 = -41 dB, where only a -43 dB earpiece floor sat below it
     // and every desktop-speaker user lost auto-stop. Sound must REACH the speaker to fire, so

@@ -150,7 +150,7 @@ public sealed partial class CaptureFileVideo : IDisposable
         long decode = 0;
         while (pos < _length)
         {
-            if (!TryTopBox(pos, out long size, out string type, out int header, out string? why))
+            if (!TryTopBox(pos, out long size, out string type, out _, out string? why))
             {
                 StoppedBecause = why;
                 break;

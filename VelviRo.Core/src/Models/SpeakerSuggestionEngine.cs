@@ -3,7 +3,7 @@ using System.Linq;
 namespace VelviRo.Core.Models;
 
 /// <summary>
-/// Phase 4: on-device speaker recognition. Given the current diarization's
+/// On-device speaker recognition. Given the current diarization's
 /// per-cluster centroids, suggests a match against any user-renamed
 /// PersistentSpeaker whose embedding similarity reaches the soft match threshold.
 /// </summary>

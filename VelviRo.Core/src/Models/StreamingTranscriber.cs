@@ -7,7 +7,7 @@ using VelviRo.Core.Transcription;
 namespace VelviRo.Core.Models;
 
 /// <summary>
-/// Phase 6: overlapping-window streaming transcription.
+/// Overlapping-window streaming transcription.
 ///
 /// Appends audio continuously, then on a cadence runs Whisper over the
 /// most recent W-second window with a W−S overlap, aligning tokens across

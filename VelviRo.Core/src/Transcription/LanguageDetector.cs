@@ -162,7 +162,7 @@ public sealed class LanguageDetector
             // so the windows stay clear of the clip edges.
             double fraction = chunkCount == 1
                 ? 0.5
-                : 0.05 + 0.90 * (double)i / (chunkCount - 1);
+                : 0.05 + 0.90 * i / (chunkCount - 1);
             int start = (int)((total - ChunkSamples) * fraction);
             // Clamping keeps the copy of ChunkSamples inside the array whatever the rounding of
             // start.

@@ -90,7 +90,7 @@ public sealed class VoxtralEngine : ITranscriptionEngine, IDisposable
             cancellationToken.ThrowIfCancellationRequested();
 
             // Duration assumes 16 kHz input: 48,000 samples give 3.0 seconds.
-            float audioDurationSec = (float)samples.Length / 16000f;
+            float audioDurationSec = samples.Length / 16000f;
 
             // The native call has no cancellation hook, so we run it on a thread
             // pool thread and just wait.

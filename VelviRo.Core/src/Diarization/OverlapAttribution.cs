@@ -1,3 +1,0 @@
-using MathNet.Numerics.LinearAlgebra;
-
-namespace VelviRo.Core.Diarization;

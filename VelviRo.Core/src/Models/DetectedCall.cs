@@ -1,3 +1,0 @@
-using VelviRo.Core.Audio;
-
-namespace VelviRo.Core.Models;

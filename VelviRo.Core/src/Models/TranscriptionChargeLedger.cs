@@ -1,3 +1,0 @@
-using VelviRo.Core.Licensing;
-
-namespace VelviRo.Core.Models;

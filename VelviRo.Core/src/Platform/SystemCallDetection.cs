@@ -1,4 +1,0 @@
-using VelviRo.Core.Audio;
-using VelviRo.Core.Models;
-
-namespace VelviRo.Core.Platform;

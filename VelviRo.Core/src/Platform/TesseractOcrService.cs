@@ -1,3 +1,0 @@
-using System.IO.Compression;
-
-namespace VelviRo.Core.Platform;

@@ -1,3 +1,0 @@
-using VelviRo.Core.Diarization;
-
-namespace VelviRo.Core.State;

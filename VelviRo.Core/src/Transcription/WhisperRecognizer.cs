@@ -1,3 +1,0 @@
-using VelviRo.Core.Platform;
-
-namespace VelviRo.Core.Transcription;
