@@ -385,8 +385,7 @@ public sealed class AudioEngine : IDisposable
     {
         // Maps -60 dBFS..0 dBFS onto 0..1; e.g. rms 0.1 gives 20·log10(0.1) = -20 dB, (−20+60)/60
         // ≈ 0.67. The 0.0001 floor keeps silence from giving log10(0).
-        var level = Math.Clamp((20f * MathF.Log10(Math.Max(rms, 0.0001f)) + 60f) / 60f, 0f, 1f);
-        return level;
+        return Math.Clamp((20f * MathF.Log10(Math.Max(rms, 0.0001f)) + 60f) / 60f, 0f, 1f);
     }
 
     /// <summary>

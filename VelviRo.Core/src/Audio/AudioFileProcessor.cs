@@ -51,7 +51,7 @@ public static class AudioFileProcessor
 
         var fileName = Path.GetFileName(filePath);
 
-        Trace2($"AudioFileProcessor: Opening {fileName}");
+        Report($"AudioFileProcessor: Opening {fileName}");
 
         // Decoders are tried in turn: Media Foundation, NAudio's AudioFileReader,
         // a plain WaveFileReader for .wav files, and finally ffmpeg when it is installed.
@@ -60,9 +60,9 @@ public static class AudioFileProcessor
 
         try
         {
-            Trace2("AudioFileProcessor: Strategy 1 -- MediaFoundationReader");
+            Report("AudioFileProcessor: Strategy 1 -- MediaFoundationReader");
             var samples = await Task.Run(() => ReadWithMediaFoundation(filePath, progress, cancellationToken), cancellationToken);
-            Trace2($"AudioFileProcessor: Strategy 1 succeeded -- {samples.Length} samples ({samples.Length / (double)TargetSampleRate:F1}s)");
+            Report($"AudioFileProcessor: Strategy 1 succeeded -- {samples.Length} samples ({samples.Length / (double)TargetSampleRate:F1}s)");
             return samples;
         }
         catch (OperationCanceledException)
@@ -72,15 +72,15 @@ public static class AudioFileProcessor
         catch (Exception ex)
         {
             var error = $"MediaFoundation: {ex.Message}";
-            Trace2($"AudioFileProcessor: Strategy 1 failed: {error}");
+            Report($"AudioFileProcessor: Strategy 1 failed: {error}");
             errors.Add(error);
         }
 
         try
         {
-            Trace2("AudioFileProcessor: Strategy 2 -- AudioFileReader");
+            Report("AudioFileProcessor: Strategy 2 -- AudioFileReader");
             var samples = await Task.Run(() => ReadWithAudioFileReader(filePath, progress, cancellationToken), cancellationToken);
-            Trace2($"AudioFileProcessor: Strategy 2 succeeded -- {samples.Length} samples ({samples.Length / (double)TargetSampleRate:F1}s)");
+            Report($"AudioFileProcessor: Strategy 2 succeeded -- {samples.Length} samples ({samples.Length / (double)TargetSampleRate:F1}s)");
             return samples;
         }
         catch (OperationCanceledException)
@@ -90,7 +90,7 @@ public static class AudioFileProcessor
         catch (Exception ex)
         {
             var error = $"AudioFileReader: {ex.Message}";
-            Trace2($"AudioFileProcessor: Strategy 2 failed: {error}");
+            Report($"AudioFileProcessor: Strategy 2 failed: {error}");
             errors.Add(error);
         }
 
@@ -100,9 +100,9 @@ public static class AudioFileProcessor
         {
             try
             {
-                Trace2("AudioFileProcessor: Strategy 3 -- WaveFileReader");
+                Report("AudioFileProcessor: Strategy 3 -- WaveFileReader");
                 var samples = await Task.Run(() => ReadWithWaveFileReader(filePath, progress, cancellationToken), cancellationToken);
-                Trace2($"AudioFileProcessor: Strategy 3 succeeded -- {samples.Length} samples ({samples.Length / (double)TargetSampleRate:F1}s)");
+                Report($"AudioFileProcessor: Strategy 3 succeeded -- {samples.Length} samples ({samples.Length / (double)TargetSampleRate:F1}s)");
                 return samples;
             }
             catch (OperationCanceledException)
@@ -112,7 +112,7 @@ public static class AudioFileProcessor
             catch (Exception ex)
             {
                 var error = $"WaveFileReader: {ex.Message}";
-                Trace2($"AudioFileProcessor: Strategy 3 failed: {error}");
+                Report($"AudioFileProcessor: Strategy 3 failed: {error}");
                 errors.Add(error);
             }
         }
@@ -122,9 +122,9 @@ public static class AudioFileProcessor
         {
             try
             {
-                Trace2($"AudioFileProcessor: Strategy 4 -- ffmpeg ({ffmpeg})");
+                Report($"AudioFileProcessor: Strategy 4 -- ffmpeg ({ffmpeg})");
                 var samples = await ReadWithFfmpegAsync(ffmpeg, filePath, progress, cancellationToken);
-                Trace2($"AudioFileProcessor: Strategy 4 succeeded -- {samples.Length} samples ({samples.Length / (double)TargetSampleRate:F1}s)");
+                Report($"AudioFileProcessor: Strategy 4 succeeded -- {samples.Length} samples ({samples.Length / (double)TargetSampleRate:F1}s)");
                 return samples;
             }
             catch (OperationCanceledException)
@@ -134,7 +134,7 @@ public static class AudioFileProcessor
             catch (Exception ex)
             {
                 var error = $"ffmpeg: {ex.Message}";
-                Trace2($"AudioFileProcessor: Strategy 4 failed: {error}");
+                Report($"AudioFileProcessor: Strategy 4 failed: {error}");
                 errors.Add(error);
             }
         }
@@ -142,11 +142,11 @@ public static class AudioFileProcessor
         {
             // Name the missing dependency instead of pretending nothing else exists.
             errors.Add("ffmpeg: not installed (install it and this format will work)");
-            Trace2("AudioFileProcessor: Strategy 4 skipped -- no ffmpeg on PATH");
+            Report("AudioFileProcessor: Strategy 4 skipped -- no ffmpeg on PATH");
         }
 
         var combined = string.Join("\n", errors);
-        Trace2($"AudioFileProcessor: ALL STRATEGIES FAILED:\n{combined}");
+        Report($"AudioFileProcessor: ALL STRATEGIES FAILED:\n{combined}");
 
         // FindFfmpeg is cached, so this repeats the earlier lookup result without probing again.
         var installHint = FindFfmpeg() is null
@@ -373,7 +373,7 @@ public static class AudioFileProcessor
     {
         var format = source.WaveFormat;
 
-        Trace2($"AudioFileProcessor: Source format -- {format.SampleRate}Hz, {format.Channels}ch, {format.BitsPerSample}bit, {format.Encoding}");
+        Report($"AudioFileProcessor: Source format -- {format.SampleRate}Hz, {format.Channels}ch, {format.BitsPerSample}bit, {format.Encoding}");
 
         ISampleProvider sampleProvider;
         // The 8-bit widening stream, disposed once the conversion is done.
@@ -448,7 +448,7 @@ public static class AudioFileProcessor
         if (sourceFormat.SampleRate != TargetSampleRate)
         {
             sampleProvider = new WdlResamplingSampleProvider(sampleProvider, TargetSampleRate);
-            Trace2($"AudioFileProcessor: Resampling {sourceFormat.SampleRate}Hz -> {TargetSampleRate}Hz");
+            Report($"AudioFileProcessor: Resampling {sourceFormat.SampleRate}Hz -> {TargetSampleRate}Hz");
         }
 
         var totalSeconds = totalDuration.TotalSeconds;
@@ -501,7 +501,7 @@ public static class AudioFileProcessor
             throw new AudioFileException("No audio samples could be extracted from the file.");
         }
 
-        Trace2($"AudioFileProcessor: Extracted {accumulated.Count} samples " +
+        Report($"AudioFileProcessor: Extracted {accumulated.Count} samples " +
                             $"({accumulated.Count / (double)TargetSampleRate:F1}s)");
 
         return accumulated.ToArray();
@@ -512,7 +512,7 @@ public static class AudioFileProcessor
 
     private static string? s_ffmpegPath;
 
-    private static void Trace2(string message)
+    private static void Report(string message)
     {
         // Logging must never break decoding, so exceptions from the host's handler are swallowed.
         try { Diagnostic?.Invoke(message); } catch { }

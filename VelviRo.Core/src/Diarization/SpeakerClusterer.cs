@@ -74,7 +74,7 @@ public sealed class SpeakerClusterer
     /// L2-normalizes the embeddings and builds the pairwise cosine-distance
     /// matrix. Also reports when mean-centring would collapse the embeddings.
     /// </summary>
-    internal static (float[][] normalized, float[] affinity) PrepareClusteringVectors(
+    internal static (float[][] normalized, float[] distances) PrepareClusteringVectors(
         IReadOnlyList<SpeakerEmbedding> embeddings)
     {
         var n = embeddings.Count;
@@ -137,19 +137,19 @@ public sealed class SpeakerClusterer
             normalized[i] = vec;
         }
 
-        var affinity = new float[n * n];
+        var distances = new float[n * n];
         for (var i = 0; i < n; i++)
         {
             for (var j = i + 1; j < n; j++)
             {
                 var cos = DotProduct(normalized[i], normalized[j]);
                 var dist = 1f - cos;
-                affinity[i * n + j] = dist;
-                affinity[j * n + i] = dist;
+                distances[i * n + j] = dist;
+                distances[j * n + i] = dist;
             }
         }
 
-        return (normalized, affinity);
+        return (normalized, distances);
     }
 
     /// <summary>
@@ -487,10 +487,10 @@ public sealed class SpeakerClusterer
             return ClusterByDendrogramGap(dendrogram, n, distances);
         }
 
-        if (FixedSpeakerCount is int fixedFromSpeakersAxis)
+        if (FixedSpeakerCount is int fixedSpeakerCount)
         {
             // A fixed count is clamped to [2, n]. A fixed count of 1 has already returned above.
-            var expectedK = Math.Clamp(fixedFromSpeakersAxis, 2, n);
+            var expectedK = Math.Clamp(fixedSpeakerCount, 2, n);
             var cutK = RecoverIfImbalanced(
                 CutDendrogramAtK(dendrogram, n, expectedK).SpeakerAssignments,
                 normalized, expectedK);
@@ -537,7 +537,7 @@ public sealed class SpeakerClusterer
         var silhouetteAtBest = -1f;
         for (var k = cLow; k <= silhouetteUpper; k++)
         {
-            var sil = SilhouetteScoreMac(
+            var sil = SilhouetteScoreOverK(
                 CutDendrogramAtK(dendrogram, n, k).SpeakerAssignments,
                 distances,
                 n,
@@ -787,7 +787,7 @@ public sealed class SpeakerClusterer
         var silhouetteAtBest = -1f;
         for (var k = lowerK; k <= upperK; k++)
         {
-            var sil = SilhouetteScoreMac(
+            var sil = SilhouetteScoreOverK(
                 CutDendrogramAtK(dendrogram, n, k).SpeakerAssignments,
                 distances,
                 n,
@@ -817,7 +817,7 @@ public sealed class SpeakerClusterer
     /// Mean silhouette score of the assignments over K clusters; singleton
     /// clusters count as zero.
     /// </summary>
-    private static float SilhouetteScoreMac(
+    private static float SilhouetteScoreOverK(
         int[] assignments,
         float[] distances,
         int n,

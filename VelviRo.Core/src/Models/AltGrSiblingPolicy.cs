@@ -45,15 +45,14 @@ public sealed class AltGrSiblingPolicy
     /// </summary>
     public bool StealsAltGrCharacter(int virtualKey, int modifiers)
     {
-        // The bits are HotkeyChord's. 8: the Win bit, under which AltGr types nothing, so no
-        // layout is asked; 4: the Shift bit.
-        if ((modifiers & 8) != 0)
+        // The bits are HotkeyChord's. Under Win, AltGr types nothing, so no layout is asked.
+        if ((modifiers & HotkeyChord.Win) != 0)
         {
             return false;
         }
 
         // Shift changes which character a layout produces, so it is passed through to the probe.
-        var shift = (modifiers & 4) != 0;
+        var shift = (modifiers & HotkeyChord.Shift) != 0;
 
         var layouts = Layouts();
         // Records the signature of the list just read, so a later RefreshLayouts compares against
@@ -102,8 +101,7 @@ public sealed class AltGrSiblingPolicy
         }
 
         // When a layout types a character here, no candidate survives.
-        IReadOnlyList<int> notAltGr = [];
-        return notAltGr;
+        return [];
     }
 
     /// <summary>Re-enumerated per query, since layouts change at runtime.

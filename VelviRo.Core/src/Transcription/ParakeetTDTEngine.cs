@@ -327,8 +327,7 @@ public sealed class ParakeetTDTEngine : ITranscriptionEngine, IDisposable
 
         // SentencePiece marks word starts with '▁'; turning it into a space and trimming yields
         // plain text, so "▁hello▁world" becomes "hello world".
-        var text = string.Concat(tokenStrings).Replace('▁', ' ').Trim();
-        return text;
+        return string.Concat(tokenStrings).Replace('▁', ' ').Trim();
     }
 
     private static string[] LoadVocabulary(string path)

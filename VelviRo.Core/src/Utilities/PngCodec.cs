@@ -53,16 +53,16 @@ public static partial class PngCodec
         }
 
         byte[] compressed;
-        using (var raw2 = new MemoryStream())
+        using (var deflated = new MemoryStream())
         {
-            // leaveOpen keeps raw2 usable after disposal; the zlib stream has to be disposed first
+            // leaveOpen keeps deflated usable after disposal; the zlib stream has to be disposed first
             // so its final block and Adler-32 trailer get flushed before ToArray.
-            using (var zlib = new ZLibStream(raw2, CompressionLevel.Optimal, leaveOpen: true))
+            using (var zlib = new ZLibStream(deflated, CompressionLevel.Optimal, leaveOpen: true))
             {
                 zlib.Write(raw, 0, raw.Length);
             }
 
-            compressed = raw2.ToArray();
+            compressed = deflated.ToArray();
         }
 
         using var png = new MemoryStream();
