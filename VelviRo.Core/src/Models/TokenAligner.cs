@@ -94,50 +94,50 @@ public static class TokenAligner
         }
 
         // Backtrace from the best cell, counting matched pairs along the way.
-        int i2 = xMaxScore;
-        int j2 = yMaxScore;
+        int x = xMaxScore;
+        int y = yMaxScore;
         int matched = 0;
         int xStart = xMaxScore;
         int yStart = yMaxScore;
 
         // The walk stops at the first stop cell, which is the start of the best local alignment.
-        while (i2 > 0 && j2 > 0 && backtrace[i2, j2] != 0)
+        while (x > 0 && y > 0 && backtrace[x, y] != 0)
         {
-            switch (backtrace[i2, j2])
+            switch (backtrace[x, y])
             {
                 case 1: // diagonal — aligned pair; only real text matches move the overlap start
-                    string t1 = Canonical(window1[i2 - 1].Text);
-                    string t2 = Canonical(window2[j2 - 1].Text);
+                    string t1 = Canonical(window1[x - 1].Text);
+                    string t2 = Canonical(window2[y - 1].Text);
                     // A diagonal step can be a -1 mismatch that the alignment bridged; only true
                     // text matches count as pairs or move the start.
                     if (!string.IsNullOrEmpty(t1) && t1 == t2)
                     {
                         matched++;
-                        xStart = i2;
-                        yStart = j2;
+                        xStart = x;
+                        yStart = y;
                     }
-                    i2--; j2--;
+                    x--; y--;
                     break;
                 case 2: // up — token in window1 not in window2
-                    i2--;
+                    x--;
                     break;
                 case 3: // left — token in window2 not in window1
-                    j2--;
+                    y--;
                     break;
                 default:
-                    i2 = 0; j2 = 0;
+                    x = 0; y = 0;
                     break;
             }
         }
         // The stitch point is one before the first matched pair. For example, a first match at
         // window1 index 3 and window2 index 1 (xStart 4, yStart 2) keeps window1 tokens 0 to 2 and
         // then window2 from index 1 on, so window2 supplies the matched word itself.
-        int bottomLeftX = Math.Max(0, xStart - 1);
-        int bottomLeftY = Math.Max(0, yStart - 1);
+        int stitchX = Math.Max(0, xStart - 1);
+        int stitchY = Math.Max(0, yStart - 1);
 
-        var merged = new List<Token>(bottomLeftX + (window2.Count - bottomLeftY));
-        for (int i = 0; i < bottomLeftX; i++) merged.Add(window1[i]);
-        for (int j = bottomLeftY; j < window2.Count; j++) merged.Add(window2[j]);
+        var merged = new List<Token>(stitchX + (window2.Count - stitchY));
+        for (int i = 0; i < stitchX; i++) merged.Add(window1[i]);
+        for (int j = stitchY; j < window2.Count; j++) merged.Add(window2[j]);
 
         return new AlignmentResult(merged, maxScore, matched);
     }
